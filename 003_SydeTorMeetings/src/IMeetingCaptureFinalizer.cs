@@ -1,0 +1,9 @@
+namespace SydeTor.Meetings;
+
+public interface IMeetingCaptureFinalizer
+{
+    /// <summary>
+    /// Runs after audio is completed to produce the session's final result.
+    /// </summary>
+    Task<MeetingCaptureFinalization> FinalizeAsync(MeetingCaptureSession session, CompletedMeetingAudio audio, CancellationToken cancellationToken = default);
+}
