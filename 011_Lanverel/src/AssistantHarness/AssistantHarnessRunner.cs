@@ -126,8 +126,8 @@ public sealed class AssistantHarnessRunner
 
         await using var app = await AssistantHarnessApp.CreateAsync(
             workingProfile,
-            requireReplayTransport: false,
-            toolReplayPlan: null,
+            disableContextInjectors: false,
+            replayPlan: null,
             verbose: options.Verbose,
             log: _log,
             ct: ct);
@@ -205,7 +205,7 @@ public sealed class AssistantHarnessRunner
 
         await using var app = await AssistantHarnessApp.CreateAsync(
             workingProfile,
-            requireReplayTransport: true,
+            disableContextInjectors: true,
             replayPlan,
             options.Verbose,
             _log,

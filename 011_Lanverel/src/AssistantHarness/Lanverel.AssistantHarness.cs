@@ -7,21 +7,12 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using SydeTor.Abstractions;
 using SydeTor.Agent;
-using SydeTor.Agent.Tools;
 using SydeTor.LlmRouting;
 using SydeTor.Services;
 using SydeTor.Skills;
 using SydeTor.Vibes;
 using Lanverel.AI;
-using Lanverel.AI.Agents;
-using Lanverel.Core.Accounts;
-using Lanverel.Core.Ai;
-using Lanverel.Core.Common;
-using Lanverel.Core.Federation;
-using Lanverel.Core.Sync;
 using Lanverel.Data;
-using Lanverel.Processing.Web;
-using Lanverel.Sync.Federation;
 namespace Lanverel.AssistantHarness
 {
     public static class CrossChannelSynthesisFixture

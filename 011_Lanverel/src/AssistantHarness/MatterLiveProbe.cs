@@ -99,12 +99,12 @@ internal static class MatterLiveProbe
         async Task ProbeAsync(string profileCopy)
         {
             var app = await AssistantHarnessApp.CreateAsync(
-                profileCopy, disableAcceleration: false, backend: null, clearStaleRoute: false,
+                profileCopy, disableContextInjectors: false, replayPlan: null, verbose: false,
                 message => Console.Error.WriteLine(message), ct: ct,
-                configure: services =>
+                configureTestServices: services =>
                     services.Replace(ServiceDescriptor.Scoped<IModelScout>(sp =>
                         new ScoutRouteMatrix.RecordingModelScout(sp.GetRequiredService<ModelScoutService>(), recorder))),
-                restorePersistedModelSelection: true);
+                enablePhysicalProviderDiscovery: true);
             await using (app)
             {
                 var matters = await LoadMattersAsync(app.Services, ct);
@@ -197,7 +197,7 @@ internal static class MatterLiveProbe
                 case PermissionRequested permission:
                     // Permission requests are always declined once, so the run cannot block
                     // waiting for a person. Each refusal is noted in the report.
-                    app.Chat.RespondToPermissionRequest(permission.RequestId, allowed: false, scope: CoreSkills.PermissionGrantScope.Once);
+                    app.Chat.RespondToPermissionRequest(permission.RequestId, granted: false, scope: CoreSkills.PermissionGrantScope.Once);
                     result.Notes.Add($"declined a permission request for {permission.FunctionName}");
                     break;
                 case TurnCompleted completed:

@@ -47,10 +47,9 @@ internal static class ScoutRouteProbe
         string? selectorError = null;
         try
         {
-            // mockResponses is set, so the app runs in mock mode against the copied profile rather
-            // than the source.
+            // The app runs on the copied profile rather than the source, with its production routes.
             await using var app = await AssistantHarnessApp.CreateAsync(
-                copy, mockResponses: true, cancellationToken: deadline.Token);
+                copy, true, null, false, null, deadline.Token);
             var scout = app.Services.GetRequiredService<IModelScout>();
             var router = app.Services.GetRequiredService<ILlmRouter>();
             LlmModelSelection? selectedForProof = null;
@@ -81,7 +80,7 @@ internal static class ScoutRouteProbe
                                 No tool calls, code execution, account access, or recipient lists. No private CRM data is supplied.
                                 Return only a JSON object with string fields theme, article, email, evidenceNotes and a
                                 socialPosts array of exactly three strings. Content must be complete drafts, not promises.
-                                """ + "\n\n" + SydeTor.Agent.Marketing.LanverelMarketingPilotPack.ColdStartBrief
+                                """ + "\n\n" + Lanverel.Crm.Services.Agents.LanverelMarketingBrief.Text
                                 : "Write a two-sentence draft announcement. Use only these supplied facts: Lanverel is a desktop app for Mac and Windows. Do not publish anything. Do not invent features or claims.",
                             LocalOnly = localOnly,
                             AllowSubscription = !localOnly,

@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using SydeTor.Abstractions.Pipeline;
 using SydeTor.Agent;
 using SydeTor.Agent.Runtime;
 using SydeTor.Skills;

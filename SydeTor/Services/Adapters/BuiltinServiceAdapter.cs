@@ -1,0 +1,6 @@
+namespace SydeTor.Services.Adapters;
+
+/// <summary>Serves the built-in services of the catalog in process.</summary>
+public sealed class BuiltinServiceAdapter
+{
+}

@@ -1,0 +1,8 @@
+namespace SydeTor.Skills.Models;
+
+/// <summary>How far a permission answer reaches.</summary>
+public enum PermissionGrantScope
+{
+    Once,
+    ThisAction,
+}
