@@ -1,11 +1,44 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Lanverel.AI.AgentRuntime.ContinualObjectives;
+using Lanverel.AI.Services;
+using Lanverel.AI.Tools.Primitives;
+using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Agent.Abstractions;
+using SydeTor.Agent.Catalog;
+using SydeTor.Services;
+using SydeTor.Services.Abstractions;
+using SydeTor.Services.Adapters;
 
 namespace Lanverel.AI;
 
 public static class AIServiceCollectionExtensions
 {
-    public static IServiceCollection AddLanverelAI(this IServiceCollection services) => throw new NotImplementedException();
+    /// <summary>The assistant: chat, its stores, routing and providers, and the tool catalog.</summary>
+    public static IServiceCollection AddLanverelAI(this IServiceCollection services)
+    {
+        services.AddHttpClient();
+        services.AddSingleton<ILlmProviderRegistry, LlmProviderRegistry>();
+        services.AddSingleton<ILlmProvider, OllamaLlmProvider>();
+        services.AddScoped<ILlmRouter, LlmRouter>();
+        services.AddSingleton<ICapabilityCatalog, CapabilityCatalog>();
+        services.AddSingleton<ISandboxPathResolver, WorkspaceSandboxPathResolver>();
+        services.AddSingleton<IInjectorListProvider, DefaultInjectorListProvider>();
+        services.AddSingleton<IConversationStore, EfConversationStore>();
+        services.AddSingleton<IContinualObjectiveStore, SqliteContinualObjectiveStore>();
+        services.AddSingleton<AgenticChatService>();
+        services.AddSingleton<IAgenticChatService>(sp => sp.GetRequiredService<AgenticChatService>());
+        services.AddSingleton<SubscriptionCliAuthAttentionService>();
+        services.AddSingleton<ContinualObjectiveHostedService>();
+        services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ContinualObjectiveHostedService>());
+        return services;
+    }
 
+    /// <summary>The profile's service catalog, kept in its service-catalog.json, with the built-in adapter.</summary>
     public static IServiceCollection AddLanverelServiceCatalog(this IServiceCollection services, string profileDirectory)
-        => throw new NotImplementedException();
+    {
+        services.AddSingleton<IServiceCatalog>(new JsonFileServiceCatalog(Path.Combine(profileDirectory, "service-catalog.json")));
+        services.AddSingleton<BuiltinServiceAdapter>();
+        return services;
+    }
 }

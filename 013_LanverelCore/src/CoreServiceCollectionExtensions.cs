@@ -5,6 +5,11 @@ namespace Lanverel.Core;
 
 public static class CoreServiceCollectionExtensions
 {
+    /// <summary>Registers the configuration and the clock that the other parts read.</summary>
     public static IServiceCollection AddLanverelCore(this IServiceCollection services, IConfiguration configuration)
-        => throw new NotImplementedException();
+    {
+        services.AddSingleton(configuration);
+        services.AddSingleton(TimeProvider.System);
+        return services;
+    }
 }

@@ -4,6 +4,12 @@ using Lanverel.Data.Models;
 
 namespace Lanverel.Data;
 
+/// <summary>The profile folder the services work on.</summary>
+public sealed record LanverelProfile(string Directory)
+{
+    public string Name => Path.GetFileName(Directory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+}
+
 public static class DataServiceCollectionExtensions
 {
     public const string ConfigDatabaseFile = "Lanverel.db";
@@ -13,6 +19,7 @@ public static class DataServiceCollectionExtensions
     public static IServiceCollection AddLanverelSqliteData(this IServiceCollection services, string profileDirectory)
     {
         Directory.CreateDirectory(profileDirectory);
+        services.AddSingleton(new LanverelProfile(Path.GetFullPath(profileDirectory)));
         services.AddDbContextFactory<LanverelConfigDbContext>(options =>
             options.UseSqlite($"Data Source={Path.Combine(profileDirectory, ConfigDatabaseFile)}"));
         services.AddDbContextFactory<TelemetryDbContext>(options =>
@@ -20,8 +27,8 @@ public static class DataServiceCollectionExtensions
         return services;
     }
 
-    public static IServiceCollection AddLanverelMessages(this IServiceCollection services)
-        => throw new NotImplementedException();
+    /// <summary>Registers nothing yet: the messaging classes come with the data and sync parts.</summary>
+    public static IServiceCollection AddLanverelMessages(this IServiceCollection services) => services;
 
     /// <summary>
     /// Creates the profile's databases where they are missing and makes sure Lanverel.db holds
@@ -31,11 +38,11 @@ public static class DataServiceCollectionExtensions
     {
         await using (var telemetry = await services.GetRequiredService<IDbContextFactory<TelemetryDbContext>>().CreateDbContextAsync(ct))
         {
-            await telemetry.Database.EnsureCreatedAsync(ct);
+            await CreateMissingTablesAsync(telemetry, ct);
         }
 
         await using var db = await services.GetRequiredService<IDbContextFactory<LanverelConfigDbContext>>().CreateDbContextAsync(ct);
-        await db.Database.EnsureCreatedAsync(ct);
+        await CreateMissingTablesAsync(db, ct);
         if (!await db.LlmProviderSettings.AnyAsync(p => p.ProviderName == "Ollama" && p.IsLocalProvider, ct))
         {
             db.LlmProviderSettings.Add(new LlmProviderSettings
@@ -47,6 +54,22 @@ public static class DataServiceCollectionExtensions
                 UpdatedAt = DateTime.UtcNow,
             });
             await db.SaveChangesAsync(ct);
+        }
+    }
+
+    /// <summary>
+    /// Creates the database, or adds to an older one the tables and indexes its model has gained:
+    /// the model's own create script, with each statement skipped where its object exists.
+    /// </summary>
+    public static async Task CreateMissingTablesAsync(DbContext db, CancellationToken ct = default)
+    {
+        var script = db.Database.GenerateCreateScript()
+            .Replace("CREATE TABLE ", "CREATE TABLE IF NOT EXISTS ")
+            .Replace("CREATE INDEX ", "CREATE INDEX IF NOT EXISTS ")
+            .Replace("CREATE UNIQUE INDEX ", "CREATE UNIQUE INDEX IF NOT EXISTS ");
+        foreach (var statement in script.Split(";", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            await db.Database.ExecuteSqlRawAsync(statement, ct);
         }
     }
 }

@@ -10,6 +10,7 @@ public class LanverelConfigDbContext(DbContextOptions<LanverelConfigDbContext> o
     public DbSet<FunctionPreference> FunctionPreferences => Set<FunctionPreference>();
     public DbSet<LlmProviderSettings> LlmProviderSettings => Set<LlmProviderSettings>();
     public DbSet<AgentContinualObjective> AgentContinualObjectives => Set<AgentContinualObjective>();
+    public DbSet<AgentProfile> AgentProfiles => Set<AgentProfile>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

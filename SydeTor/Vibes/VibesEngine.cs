@@ -1,4 +1,6 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using SydeTor.Vibes.Abstractions;
 
 namespace SydeTor.Vibes;
@@ -11,11 +13,38 @@ public sealed class VibesEngineOptions
 public static class VibesServiceCollectionExtensions
 {
     public static IServiceCollection AddVibesEngine(this IServiceCollection services, Action<VibesEngineOptions> configure)
-        => throw new NotImplementedException();
+    {
+        var options = new VibesEngineOptions();
+        configure(options);
+        services.AddSingleton(options);
+        services.TryAddSingleton<IVibeStore, SqliteVibeStore>();
+        services.AddSingleton<IVibeService, VibeService>();
+        return services;
+    }
+}
+
+/// <summary>The Vibes engine: it opens its store at start-up.</summary>
+public sealed class VibeService(IVibeStore store) : IVibeService
+{
+    public Task InitializeAsync(CancellationToken ct = default) => store.InitializeAsync(ct);
 }
 
 /// <summary>The vibes store on a SQLite file.</summary>
-public sealed class SqliteVibeStore : IVibeStore
+public sealed class SqliteVibeStore(VibesEngineOptions options) : IVibeStore
 {
-    public Task InitializeAsync(CancellationToken ct = default) => throw new NotImplementedException();
+    public async Task InitializeAsync(CancellationToken ct = default)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(options.DatabasePath))!);
+        await using var connection = new SqliteConnection($"Data Source={options.DatabasePath}");
+        await connection.OpenAsync(ct).ConfigureAwait(false);
+        await using var command = connection.CreateCommand();
+        command.CommandText = """
+            CREATE TABLE IF NOT EXISTS Vibes (
+                Id TEXT NOT NULL PRIMARY KEY,
+                Name TEXT NOT NULL,
+                Definition TEXT NOT NULL,
+                UpdatedUtc TEXT NOT NULL);
+            """;
+        await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+    }
 }

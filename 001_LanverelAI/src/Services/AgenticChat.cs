@@ -34,4 +34,6 @@ public sealed record ConversationTurn(
 public interface IConversationStore
 {
     Task<IReadOnlyList<ConversationTurn>> LoadTurnsAsync(string conversationId, CancellationToken ct = default);
+
+    Task AppendTurnAsync(string conversationId, string userText, string? assistantText, bool isContinuation, DateTime createdUtc, DateTime completedUtc, CancellationToken ct = default);
 }

@@ -4,5 +4,6 @@ namespace Lanverel.Sync;
 
 public static class SyncServiceCollectionExtensions
 {
-    public static IServiceCollection AddVibeSyncJournaling(this IServiceCollection services) => throw new NotImplementedException();
+    /// <summary>Registers nothing: no vibe sync journal class is in this code.</summary>
+    public static IServiceCollection AddVibeSyncJournaling(this IServiceCollection services) => services;
 }

@@ -4,6 +4,6 @@ namespace Lanverel.Data.Contacts;
 
 public static class ContactsServiceCollectionExtensions
 {
-    public static IServiceCollection AddLanverelContacts(this IServiceCollection services, string profileDirectory)
-        => throw new NotImplementedException();
+    /// <summary>Registers nothing yet: the contacts classes come with the data and sync parts.</summary>
+    public static IServiceCollection AddLanverelContacts(this IServiceCollection services, string profileDirectory) => services;
 }

@@ -85,3 +85,14 @@ public class LlmUsageTracking
     public bool FallbackUsed { get; set; }
     public string? InteractivityContext { get; set; }
 }
+
+/// <summary>A worker agent's profile.</summary>
+public class AgentProfile
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string? Instructions { get; set; }
+    public bool IsEnabled { get; set; } = true;
+    public DateTime CreatedUtc { get; set; }
+    public DateTime? UpdatedUtc { get; set; }
+}

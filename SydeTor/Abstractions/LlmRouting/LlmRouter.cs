@@ -56,6 +56,7 @@ public sealed record ChatMessage(ChatRole Role, string Content)
 {
     public IReadOnlyList<ChatToolCall> ToolCalls { get; init; } = [];
     public string? ToolCallId { get; init; }
+    public string? ToolName { get; init; }
 
     public static ChatMessage Text(ChatRole role, string content) => new(role, content);
 }
@@ -88,6 +89,9 @@ public interface ILlmProvider
     string ProviderName { get; }
 
     Task<ChatToolUseResponse> ChatAsync(string model, ChatToolUseRequest request, CancellationToken cancellationToken);
+
+    /// <summary>The models the provider can serve now; empty when it is disabled or unreachable.</summary>
+    Task<IReadOnlyList<string>> ListModelsAsync(CancellationToken cancellationToken);
 }
 
 public interface ILlmProviderRegistry

@@ -12,6 +12,7 @@ public sealed class LanverelTransferProfile(string name, string directory, bool 
 
 public static class DataTransferServiceCollectionExtensions
 {
+    /// <summary>Registers the transfer profile only: no data-transfer class is in this code.</summary>
     public static IServiceCollection AddLanverelDataTransfer(this IServiceCollection services, LanverelTransferProfile profile)
-        => throw new NotImplementedException();
+        => services.AddSingleton(profile);
 }
