@@ -32,7 +32,7 @@ public static class DataServiceCollectionExtensions
 
     /// <summary>
     /// Creates the profile's databases where they are missing and makes sure Lanverel.db holds
-    /// exactly one local Ollama provider row (disabled until the user turns it on).
+    /// exactly one local Ollama provider row, on at the runtime's usual local endpoint.
     /// </summary>
     public static async Task InitializeLanverelDatabaseAsync(this IServiceProvider services, CancellationToken ct = default)
     {
@@ -49,7 +49,7 @@ public static class DataServiceCollectionExtensions
             {
                 ProviderName = "Ollama",
                 IsLocalProvider = true,
-                IsEnabled = false,
+                IsEnabled = true,
                 Endpoint = "http://localhost:11434",
                 UpdatedAt = DateTime.UtcNow,
             });
