@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Lanverel.Data.Models;
+using Lanverel.Data.Services;
 
 namespace Lanverel.Data;
 
@@ -24,6 +25,7 @@ public static class DataServiceCollectionExtensions
             options.UseSqlite($"Data Source={Path.Combine(profileDirectory, ConfigDatabaseFile)}"));
         services.AddDbContextFactory<TelemetryDbContext>(options =>
             options.UseSqlite($"Data Source={Path.Combine(profileDirectory, TelemetryDatabaseFile)}"));
+        services.AddSingleton<ITelemetryBatchWriter, TelemetryBatchWriter>();
         return services;
     }
 

@@ -2,7 +2,8 @@
 // Ollama's HTTP API that Lanverel's provider uses, on 127.0.0.1, and answers each chat request from
 // the request itself: while tools are offered and no tool result has come back, it calls the
 // offered tool that best fits the user's text, with arguments taken from that text and the tool's
-// schema; otherwise it answers with text built from the conversation and the tool results.
+// schema; asked for a JSON object, it returns one with the fields the text names, filled from the
+// text; otherwise it answers with text built from the conversation and the tool results.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -12,6 +13,7 @@ namespace Lanverel.Stubs.OllamaStandIn;
 public static class OllamaStandIn
 {
     public const string DefaultUrl = "http://127.0.0.1:11434";
+    public const int ContextLength = 32_768;
 
     public static async Task Main(string[] args)
     {
@@ -33,6 +35,11 @@ public static class OllamaStandIn
         app.MapGet("/api/tags", () => new JsonObject
         {
             ["models"] = new JsonArray(models.Select(m => (JsonNode?)new JsonObject { ["name"] = m, ["model"] = m }).ToArray()),
+        });
+        app.MapPost("/api/show", (JsonObject request) => new JsonObject
+        {
+            ["capabilities"] = new JsonArray("completion", "tools"),
+            ["model_info"] = new JsonObject { ["general.architecture"] = "stand-in", ["stand-in.context_length"] = ContextLength },
         });
         app.MapPost("/api/chat", (JsonObject request) =>
         {
@@ -63,6 +70,10 @@ public static class OllamaStandIn
             {
                 ["function"] = new JsonObject { ["name"] = Text(tool, "name"), ["arguments"] = Arguments(userText, tool["parameters"] as JsonObject) },
             });
+        }
+        else if (userText.Contains("JSON object", StringComparison.OrdinalIgnoreCase))
+        {
+            message["content"] = JsonObjectFrom(userText).ToJsonString();
         }
         else
         {
@@ -107,6 +118,35 @@ public static class OllamaStandIn
         }
         return arguments;
     }
+
+    /// <summary>
+    /// The object the text asks for: its "fields a, b and c" become strings and "an x array of
+    /// exactly N strings" becomes N strings, each filled with a different sentence of the text.
+    /// </summary>
+    private static JsonObject JsonObjectFrom(string userText)
+    {
+        var sentences = Regex.Split(userText, @"(?<=[.!?])\s+").Where(s => s.Trim().Length > 0).Select(s => s.Trim()).ToList();
+        var next = 0;
+        string Sentence() => sentences.Count == 0 ? userText : sentences[next++ % sentences.Count];
+        var result = new JsonObject();
+        var fields = Regex.Match(userText, @"fields?\s+(?<list>[^.:;]+)", RegexOptions.IgnoreCase);
+        foreach (var item in Regex.Split(fields.Groups["list"].Value, @",\s*|\s+and\s+"))
+        {
+            var array = Regex.Match(item, @"^an?\s+(?<name>\w+)\s+array\s+of\s+(?:exactly\s+)?(?<count>\w+)", RegexOptions.IgnoreCase);
+            if (array.Success)
+            {
+                var count = int.TryParse(array.Groups["count"].Value, out var n) ? n : Array.IndexOf(NumberWords, array.Groups["count"].Value.ToLowerInvariant()) + 1;
+                result[array.Groups["name"].Value] = new JsonArray(Enumerable.Range(0, Math.Max(1, count)).Select(_ => (JsonNode?)Sentence()).ToArray());
+            }
+            else if (Regex.Match(item.Trim(), @"^\w+$") is { Success: true } name)
+            {
+                result[name.Value] = Sentence();
+            }
+        }
+        return result;
+    }
+
+    private static readonly string[] NumberWords = ["one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten"];
 
     private static int Overlap(string text, string other)
         => Words(text).Intersect(Words(other)).Count();

@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Schema;
 using System.Threading.Channels;
 using Lanverel.AI.AgentRuntime.ContinualObjectives;
+using Lanverel.AI.Services.Routing;
 using Lanverel.Core.Models;
 using Lanverel.Data.Models;
 using SydeTor.Abstractions.LlmRouting;
@@ -108,7 +109,13 @@ public sealed class AgenticChatService(
                 {
                     Messages = messages,
                     Tools = tools,
-                    Options = new LlmRouterOptions { OverrideProvider = provider, OverrideModel = model, RoutingUserText = message },
+                    Options = new LlmRouterOptions
+                    {
+                        OverrideProvider = provider,
+                        OverrideModel = model,
+                        RoutingUserText = message,
+                        Demand = LanverelTurnRoutingDemand.ForCurrentView(currentView),
+                    },
                 }, ct);
                 if (response.ToolCalls.Count == 0)
                 {

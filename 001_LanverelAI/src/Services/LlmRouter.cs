@@ -1,60 +1,117 @@
-using Microsoft.EntityFrameworkCore;
-using Lanverel.Data;
+using System.Diagnostics;
+using Lanverel.Data.Models;
+using Lanverel.Data.Services;
 using SydeTor.Abstractions.LlmRouting;
 
 namespace Lanverel.AI.Services;
 
-/// <summary>Routes a function's calls to a provider and model, and runs them there.</summary>
-public sealed class LlmRouter(ILlmProviderRegistry providers, IDbContextFactory<LanverelConfigDbContext> configDb) : ILlmRouter
+/// <summary>
+/// Routes a function's calls: an exact override is used as given, otherwise the scout's selection,
+/// with the other eligible routes as fallbacks in rank order. Every model call is logged as usage.
+/// </summary>
+public sealed class LlmRouter(
+    IModelScout scout,
+    ILlmProviderRegistry providers,
+    ILlmRouteLoadTracker load,
+    ITelemetryBatchWriter telemetry,
+    TimeProvider clock) : ILlmRouter
 {
     public async Task<LlmModelSelection> SelectOptimalModelAsync(string functionType, string prompt, LlmRouterOptions options)
-    {
-        var ct = options.RequestCancellationToken;
-        if (!string.IsNullOrWhiteSpace(options.OverrideProvider) && !string.IsNullOrWhiteSpace(options.OverrideModel))
-        {
-            return new LlmModelSelection
-            {
-                Provider = options.OverrideProvider,
-                Model = options.OverrideModel,
-                Reason = options.OverrideProvenance == LlmOverrideProvenance.AdministrativeForceBypass
-                    ? "Policy exact override: the administrator's route is used as given."
-                    : "Requested route.",
-            };
-        }
-
-        // The profile's own route: the saved preference of the function, else an enabled
-        // provider's default model, else the first model that provider lists.
-        await using var db = await configDb.CreateDbContextAsync(ct);
-        var preference = await db.FunctionPreferences.AsNoTracking()
-            .FirstOrDefaultAsync(p => p.FunctionType == functionType && p.IsEnabled && p.PreferredProvider != null, ct);
-        if (preference is not null && providers.GetProvider(preference.PreferredProvider!) is not null)
-        {
-            return new LlmModelSelection { Provider = preference.PreferredProvider!, Model = preference.PreferredModel, Reason = $"Saved route of {functionType}." };
-        }
-
-        var enabled = await db.LlmProviderSettings.AsNoTracking().Where(p => p.IsEnabled && !p.DisabledByHealthCheck).ToListAsync(ct);
-        foreach (var settings in enabled)
-        {
-            if (providers.GetProvider(settings.ProviderName) is not { } provider) continue;
-            var model = string.IsNullOrWhiteSpace(settings.DefaultModel)
-                ? (await provider.ListModelsAsync(ct)).FirstOrDefault()
-                : settings.DefaultModel;
-            if (model is not null)
-            {
-                return new LlmModelSelection { Provider = provider.ProviderName, Model = model, Reason = "The profile's enabled provider." };
-            }
-        }
-
-        throw new LlmRouteTemporarilyUnavailableException($"No enabled provider of this profile can serve {functionType}.");
-    }
+        => (await RoutesAsync(functionType, prompt, options))[0];
 
     public async Task<ChatToolUseResponse> ChatWithToolsAsync(string functionType, ChatToolUseRequest request, CancellationToken cancellationToken)
     {
-        request.Options.RequestCancellationToken = cancellationToken;
-        var prompt = request.Messages.LastOrDefault(m => m.Role == ChatRole.User)?.Content ?? string.Empty;
-        var selection = await SelectOptimalModelAsync(functionType, prompt, request.Options);
-        var provider = providers.GetProvider(selection.Provider)
-            ?? throw new LlmRouteTemporarilyUnavailableException($"Provider {selection.Provider} is not registered.");
-        return await provider.ChatAsync(selection.Model, request, cancellationToken);
+        var options = request.Options;
+        options.RequestCancellationToken = cancellationToken;
+        options.RequiresToolUse |= request.Tools.Count > 0;
+        var prompt = string.Join("\n", request.Messages.Select(m => m.Content));
+        var routes = await RoutesAsync(functionType, prompt, options);
+        Exception? failure = null;
+        for (var attempt = 0; attempt < routes.Count; attempt++)
+        {
+            var route = routes[attempt];
+            var started = clock.GetUtcNow().UtcDateTime;
+            var watch = Stopwatch.StartNew();
+            try
+            {
+                var provider = providers.GetProvider(route.Provider)
+                    ?? throw new LlmRouteTemporarilyUnavailableException($"Provider {route.Provider} is not registered.");
+                ChatToolUseResponse response;
+                using (load.Begin(route.Provider, route.Model, options.Interactivity))
+                {
+                    response = await provider.ChatAsync(route.Model, request, cancellationToken);
+                }
+                if (request.RequireToolCall && response.ToolCalls.Count == 0)
+                {
+                    throw new InvalidOperationException($"{route.Provider}/{route.Model} answered without the required tool call.");
+                }
+                Log(functionType, route, options, started, watch, true, attempt > 0, response.InputTokens, response.OutputTokens);
+                return response;
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                Log(functionType, route, options, started, watch, false, attempt > 0, 0, 0);
+                failure = ex;
+            }
+        }
+        throw failure!;
     }
+
+    private async Task<List<LlmModelSelection>> RoutesAsync(string functionType, string prompt, LlmRouterOptions options)
+    {
+        if (!string.IsNullOrWhiteSpace(options.OverrideProvider) && !string.IsNullOrWhiteSpace(options.OverrideModel))
+        {
+            return
+            [
+                new LlmModelSelection
+                {
+                    Provider = options.OverrideProvider,
+                    Model = options.OverrideModel,
+                    Reason = options.OverrideProvenance == LlmOverrideProvenance.AdministrativeForceBypass
+                        ? "Policy exact override: the administrator's route is used as given."
+                        : "Requested route.",
+                },
+            ];
+        }
+
+        var decision = await scout.RecommendAsync(new ModelScoutRecommendationRequest
+        {
+            FunctionType = functionType,
+            RequiresToolUse = options.RequiresToolUse,
+            Interactivity = options.Interactivity,
+            PrivacyClass = options.PrivacyClass,
+            AllowCloud = options.AllowCloud,
+            AllowSubscription = options.AllowSubscription,
+            Demand = options.Demand,
+            EstimatedInputTokens = (prompt.Length + (options.RoutingUserText?.Length ?? 0)) / 4,
+        }, options.RequestCancellationToken);
+        if (decision.Selected is not { } selected)
+        {
+            throw new LlmRouteTemporarilyUnavailableException(decision.Reason);
+        }
+
+        return decision.Candidates
+            .Where(c => c.IsEligible && !ReferenceEquals(c.Candidate, selected.Candidate))
+            .Prepend(selected)
+            .Select(c => new LlmModelSelection { Provider = c.Candidate.Provider, Model = c.Candidate.Model, Reason = decision.Reason })
+            .ToList();
+    }
+
+    private void Log(string functionType, LlmModelSelection route, LlmRouterOptions options, DateTime started, Stopwatch watch, bool succeeded, bool fallback, int input, int output)
+        => telemetry.Enqueue(new LlmUsageTracking
+        {
+            FunctionType = functionType,
+            Provider = route.Provider,
+            Model = route.Model,
+            StrategyId = "model-scout",
+            InputTokens = input,
+            OutputTokens = output,
+            TotalTokens = input + output,
+            EstimatedCost = 0m,
+            RequestTimestamp = started,
+            ResponseTimeMs = (int)watch.ElapsedMilliseconds,
+            WasSuccessful = succeeded,
+            FallbackUsed = fallback,
+            InteractivityContext = options.Interactivity.ToString(),
+        });
 }

@@ -38,6 +38,7 @@ public sealed class LlmRouterOptions
     public LlmInteractivity Interactivity { get; set; } = LlmInteractivity.WaitingForUser;
     public LlmPrivacyClass PrivacyClass { get; set; } = LlmPrivacyClass.Normal;
     public bool AllowCloud { get; set; } = true;
+    public bool AllowSubscription { get; set; } = true;
     public LlmTaskDemand? Demand { get; set; }
 }
 

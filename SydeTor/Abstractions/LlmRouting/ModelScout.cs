@@ -43,6 +43,7 @@ public sealed class ModelScoutRecommendationRequest
     public LlmInteractivity Interactivity { get; init; } = LlmInteractivity.WaitingForUser;
     public LlmPrivacyClass PrivacyClass { get; init; } = LlmPrivacyClass.Normal;
     public bool AllowCloud { get; init; } = true;
+    public bool AllowSubscription { get; init; } = true;
     public LlmTaskDemand? Demand { get; init; }
     public int EstimatedInputTokens { get; init; }
 }

@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Lanverel.Data;
 using Lanverel.AssistantHarness;
 
 namespace Lanverel.Tests.AssistantHarness;
@@ -24,6 +26,13 @@ public class LiveReplayTests(StandInProfile profile) : IClassFixture<StandInProf
         Assert.Contains("hostVerified=True", output);
         var written = Path.Combine(profile.Directory, "workspace", JsonDocument.Parse(tool.InputJson).RootElement.GetProperty("path").GetString()!);
         Assert.True(File.Exists(written));
+
+        await using (var telemetry = new TelemetryDbContext(new DbContextOptionsBuilder<TelemetryDbContext>()
+            .UseSqlite($"Data Source={Path.Combine(profile.Directory, "Lanverel.Telemetry.db")}").Options))
+        {
+            // One usage row per model call: the tool round and the answer.
+            Assert.Equal(2, await telemetry.LlmUsageTracking.CountAsync(u => u.FunctionType == "agent-chat" && u.Model == "stand-in:latest" && u.WasSuccessful));
+        }
 
         var history = Path.Combine(profile.Directory, "history.json");
         Assert.Equal(0, (await Harness.RunAsync("--mode", "history", "--profile", profile.Directory, "--output", history)).ExitCode);
