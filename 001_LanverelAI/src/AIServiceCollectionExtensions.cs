@@ -1,9 +1,12 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Lanverel.AI.AgentRuntime.ContinualObjectives;
 using Lanverel.AI.Services;
+using Lanverel.AI.Services.LanOllamaNodes;
 using Lanverel.AI.Abstractions;
 using Lanverel.AI.Tools.Primitives;
+using Lanverel.Data;
 using SydeTor.Abstractions.Compute;
 using SydeTor.Abstractions.LlmRouting;
 using SydeTor.Agent.Abstractions;
@@ -22,7 +25,8 @@ public static class AIServiceCollectionExtensions
     {
         services.AddHttpClient();
         services.AddSingleton<ILlmProviderRegistry, LlmProviderRegistry>();
-        services.AddSingleton<ILlmProvider, OllamaLlmProvider>();
+        services.AddSingleton<ILlmProvider>(sp => new OllamaLlmProvider(sp.GetRequiredService<IHttpClientFactory>(), sp.GetRequiredService<IDbContextFactory<LanverelConfigDbContext>>()));
+        services.AddSingleton<ILanOllamaNodeService, LanOllamaNodeService>();
         services.AddSingleton<ILlmSettingsProvider, LlmSettingsProvider>();
         services.AddScoped<ILocalLlmModelInventoryService, LocalLlmModelInventoryService>();
         services.AddSingleton<ILlmRouteLoadTracker>(sp => new LlmRouteLoadTracker(sp.GetRequiredService<TimeProvider>()));
@@ -34,6 +38,7 @@ public static class AIServiceCollectionExtensions
         services.AddScoped<ModelRoutingMaintenanceService>();
         services.AddScoped<ILlmRouter, LlmRouter>();
         services.AddScoped<IComputeInferenceExecutor, ComputeInferenceExecutor>();
+        services.AddScoped<IMatterBriefService, MatterBriefService>();
         services.AddSingleton<ICapabilityCatalog, CapabilityCatalog>();
         services.AddSingleton<ISandboxPathResolver, WorkspaceSandboxPathResolver>();
         services.AddSingleton<IInjectorListProvider, DefaultInjectorListProvider>();

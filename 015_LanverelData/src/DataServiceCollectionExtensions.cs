@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Lanverel.Core.Abstractions.Matters;
+using Lanverel.Data.Matters;
 using Lanverel.Data.Models;
 using Lanverel.Data.Services;
 
@@ -26,6 +28,7 @@ public static class DataServiceCollectionExtensions
         services.AddDbContextFactory<TelemetryDbContext>(options =>
             options.UseSqlite($"Data Source={Path.Combine(profileDirectory, TelemetryDatabaseFile)}"));
         services.AddSingleton<ITelemetryBatchWriter, TelemetryBatchWriter>();
+        services.AddScoped<IMatterRepository, EfMatterRepository>();
         return services;
     }
 

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Lanverel.Core.Models.Matters;
 using Lanverel.Data.Models;
 
 namespace Lanverel.Data;
@@ -11,6 +12,7 @@ public class LanverelConfigDbContext(DbContextOptions<LanverelConfigDbContext> o
     public DbSet<LlmProviderSettings> LlmProviderSettings => Set<LlmProviderSettings>();
     public DbSet<AgentContinualObjective> AgentContinualObjectives => Set<AgentContinualObjective>();
     public DbSet<AgentProfile> AgentProfiles => Set<AgentProfile>();
+    public DbSet<Matter> Matters => Set<Matter>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

@@ -78,6 +78,14 @@ public static class OllamaStandIn
         else
         {
             var answer = $"You asked: {userText}";
+            // The earlier lines of the conversation (a view, its sources) that share most words with the question.
+            var context = messages.Take(Math.Max(0, lastUser)).SelectMany(m => Text(m).Split('\n'))
+                .Select(line => (Line: line.Trim(), Overlap: Overlap(userText, line))).Where(l => l.Overlap > 0)
+                .OrderByDescending(l => l.Overlap).Take(3).Select(l => l.Line).ToList();
+            if (context.Count > 0)
+            {
+                answer += "\nFrom the conversation:\n" + string.Join("\n", context);
+            }
             foreach (var result in toolResults)
             {
                 answer += $"\n{Text(result, "tool_name")} returned: {Text(result)}";

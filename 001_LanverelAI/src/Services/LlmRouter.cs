@@ -91,7 +91,7 @@ public sealed class LlmRouter(
         }
 
         return decision.Candidates
-            .Where(c => c.IsEligible && !ReferenceEquals(c.Candidate, selected.Candidate))
+            .Where(c => c.IsEligible && !ReferenceEquals(c.Candidate, selected.Candidate) && selected.RankingNote != ModelScoutService.UserPinNote)
             .Prepend(selected)
             .Select(c => new LlmModelSelection { Provider = c.Candidate.Provider, Model = c.Candidate.Model, Reason = decision.Reason })
             .ToList();

@@ -25,6 +25,9 @@ public sealed class ModelScoutService(
     IDbContextFactory<LanverelConfigDbContext> configDb,
     IDbContextFactory<TelemetryDbContext> telemetryDb) : IModelScout
 {
+    /// <summary>The ranking note of a pinned route: the router uses it as given, with no other route behind it.</summary>
+    public const string UserPinNote = "user pin";
+
     private sealed record Route(string Provider, string Model, bool? SupportsTools, int? ContextLength, bool Listed = true);
 
     public async Task<ModelScoutRecommendationDecision> RecommendAsync(ModelScoutRecommendationRequest request, CancellationToken cancellationToken = default)
@@ -44,7 +47,7 @@ public sealed class ModelScoutService(
         var exhausted = quota.ExhaustedProviders();
         var ranked = routes.Select(route => Rank(request, route, saved, usage, snapshot, exhausted)).OrderByDescending(c => c.Score.Total).ToList();
         var selected = pinned is not null
-            ? ranked.First(c => Is(c.Candidate, pinned.PreferredProvider!, pinned.PreferredModel)) with { RankingNote = "user pin" }
+            ? ranked.First(c => Is(c.Candidate, pinned.PreferredProvider!, pinned.PreferredModel)) with { RankingNote = UserPinNote }
             : ranked.FirstOrDefault(c => c.IsEligible);
         if (selected is not null)
         {
@@ -266,11 +269,3 @@ public sealed class LlmSettingsProvider(IDbContextFactory<LanverelConfigDbContex
             .ToListAsync(ct);
     }
 }
-
-/// <summary>Writes a matter's brief through the router.</summary>
-public interface IMatterBriefService
-{
-    Task<MatterBriefResult> GenerateAsync(Guid matterId, CancellationToken ct = default);
-}
-
-public sealed record MatterBriefResult(Guid MatterId, string Brief, bool IsFallback);

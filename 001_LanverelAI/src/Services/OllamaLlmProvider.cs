@@ -8,14 +8,14 @@ using SydeTor.Abstractions.LlmRouting;
 namespace Lanverel.AI.Services;
 
 /// <summary>
-/// The local Ollama runtime, over its HTTP chat API, at the endpoint of the profile's local Ollama
-/// row in LlmProviderSettings.
+/// An Ollama runtime, over its HTTP chat API, at the endpoint of its enabled row in
+/// LlmProviderSettings: the local runtime ("Ollama") or a LAN node ("Ollama@node").
 /// </summary>
-public sealed class OllamaLlmProvider(IHttpClientFactory httpClients, IDbContextFactory<LanverelConfigDbContext> configDb) : ILlmProvider
+public sealed class OllamaLlmProvider(IHttpClientFactory httpClients, IDbContextFactory<LanverelConfigDbContext> configDb, string providerName = OllamaLlmProvider.Name) : ILlmProvider
 {
     public const string Name = "Ollama";
 
-    public string ProviderName => Name;
+    public string ProviderName => providerName;
 
     public async Task<ChatToolUseResponse> ChatAsync(string model, ChatToolUseRequest request, CancellationToken cancellationToken)
     {
@@ -44,7 +44,7 @@ public sealed class OllamaLlmProvider(IHttpClientFactory httpClients, IDbContext
         if (request.Options.Temperature is { } temperature) options["temperature"] = temperature;
         if (options.Count > 0) body["options"] = options;
 
-        using var http = httpClients.CreateClient(Name);
+        using var http = httpClients.CreateClient(providerName);
         using var response = await http.PostAsJsonAsync(new Uri(endpoint, "api/chat"), body, cancellationToken);
         var text = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode)
@@ -69,7 +69,7 @@ public sealed class OllamaLlmProvider(IHttpClientFactory httpClients, IDbContext
 
         return new ChatToolUseResponse
         {
-            Provider = Name,
+            Provider = providerName,
             Model = model,
             Text = message?["content"]?.GetValue<string>(),
             ToolCalls = calls,
@@ -88,7 +88,7 @@ public sealed class OllamaLlmProvider(IHttpClientFactory httpClients, IDbContext
 
         try
         {
-            using var http = httpClients.CreateClient(Name);
+            using var http = httpClients.CreateClient(providerName);
             var tags = await http.GetFromJsonAsync<JsonObject>(new Uri(endpoint, "api/tags"), cancellationToken);
             return tags?["models"]?.AsArray().Select(m => m!["name"]!.GetValue<string>()).ToList() ?? [];
         }
@@ -100,13 +100,13 @@ public sealed class OllamaLlmProvider(IHttpClientFactory httpClients, IDbContext
 
     private async Task<Uri> RequireEndpointAsync(CancellationToken ct)
         => await ReadEndpointAsync(ct)
-           ?? throw new InvalidOperationException("The local Ollama provider is not enabled in this profile (use --enable-local-ollama).");
+           ?? throw new InvalidOperationException($"The {providerName} provider is not enabled in this profile (for the local one, use --enable-local-ollama).");
 
     private async Task<Uri?> ReadEndpointAsync(CancellationToken ct)
     {
         await using var db = await configDb.CreateDbContextAsync(ct);
         var row = await db.LlmProviderSettings.AsNoTracking()
-            .FirstOrDefaultAsync(p => p.ProviderName == Name && p.IsLocalProvider && p.IsEnabled && !p.DisabledByHealthCheck, ct);
+            .FirstOrDefaultAsync(p => p.ProviderName == providerName && p.IsEnabled && !p.DisabledByHealthCheck, ct);
         return string.IsNullOrWhiteSpace(row?.Endpoint) ? null : new Uri(row.Endpoint.TrimEnd('/') + "/");
     }
 

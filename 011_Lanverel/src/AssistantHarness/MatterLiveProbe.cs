@@ -406,7 +406,7 @@ internal static class MatterLiveProbe
         public bool Passed => Error is null
             && Decisions.Count > 0
             && Decisions
-                .Where(d => d.Interactivity == "UserWaiting")
+                .Where(d => d.Interactivity == nameof(LlmInteractivity.WaitingForUser))
                 .All(d => d.SelectedIsLocal == false)
             && Calls.Count > 0
             && Calls.All(call => call.Succeeded && !call.FallbackUsed);

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace Lanverel.Core.Models.Matters;
 
 /// <summary>A matter: a piece of the user's work with the records linked to it.</summary>
@@ -16,10 +18,15 @@ public class Matter
 /// <summary>One record linked to a matter.</summary>
 public sealed record MatterSource(string Kind, string RecordId, string? Title, DateTimeOffset? ObservedAt, Guid? AccountId);
 
-/// <summary>Reads a matter's linked records from its SourceReferencesJson.</summary>
+/// <summary>Reads a matter's linked records from its SourceReferencesJson, a JSON array of MatterSource.</summary>
 public static class MatterSources
 {
-    public static int Count(string? json) => throw new NotImplementedException();
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
-    public static IReadOnlyCollection<MatterSource> Read(string? json) => throw new NotImplementedException();
+    public static int Count(string? json) => Read(json).Count;
+
+    public static IReadOnlyCollection<MatterSource> Read(string? json)
+        => string.IsNullOrWhiteSpace(json) ? [] : JsonSerializer.Deserialize<List<MatterSource>>(json, Json) ?? [];
+
+    public static string Write(IEnumerable<MatterSource> sources) => JsonSerializer.Serialize(sources, Json);
 }
