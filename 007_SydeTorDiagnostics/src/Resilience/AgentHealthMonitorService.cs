@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
-using SydeTor.Abstractions.Domain;
-using SydeTor.Abstractions.Resilience;
 
 namespace SydeTor.Diagnostics.Resilience;
 
@@ -128,14 +126,14 @@ public class AgentHealthMonitorService : IAgentHealthMonitor
                 ServiceName: serviceName,
                 Status: serviceStatus,
                 LastHeartbeat: lastSeen,
-                TimeSinceHeartbeat: timeSinceHeartbeat
+                TimeSinceLastHeartbeat: timeSinceHeartbeat
             );
         }
 
         var overallStatus = DetermineOverallStatus(agents.Values, services.Values);
 
         return new AgentHealthReport(
-            Timestamp: DateTime.UtcNow,
+            GeneratedAt: DateTime.UtcNow,
             OverallStatus: overallStatus,
             Agents: agents,
             Services: services
@@ -188,7 +186,7 @@ public class AgentHealthMonitorService : IAgentHealthMonitor
                 TotalExecutions: totalExecutions,
                 SuccessfulExecutions: successfulExecutions,
                 SuccessRate: successRate,
-                AverageDuration: avgDuration,
+                AverageExecutionTime: avgDuration,
                 LastExecution: lastExecution,
                 LastError: metrics.LastError,
                 LastErrorMessage: metrics.LastErrorMessage

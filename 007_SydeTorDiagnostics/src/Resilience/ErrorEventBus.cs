@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
-using SydeTor.Abstractions.Diagnostics;
-using SydeTor.Abstractions.FlowControl;
 using Channel = System.Threading.Channels.Channel;
 
 namespace SydeTor.Diagnostics.Resilience;

@@ -31,5 +31,5 @@ public interface IResiliencePolicy
     /// <summary>
     /// Gets the current circuit breaker state for a given source.
     /// </summary>
-    CircuitState GetCircuitState(string source);
+    CircuitStatus GetCircuitState(string source);
 }
