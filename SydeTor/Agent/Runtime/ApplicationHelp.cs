@@ -6,7 +6,7 @@ public sealed record ApplicationHelpTopic(
     string Link,
     string Summary,
     IReadOnlyList<string> Keywords,
-    string Instructions);
+    string? Instructions);
 
 /// <summary>The application's help, as the agent sees it.</summary>
 public interface IApplicationHelpCatalog

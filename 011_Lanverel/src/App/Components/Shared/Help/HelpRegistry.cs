@@ -257,7 +257,7 @@ public static class HelpRegistry
                 "Learned Rules (/learning): Remove a rule, Revert a taught sender, or Forget a correction.")),
 
         new("files", "Files & folders", "fa-folder-open", true, 17,
-            "Give Lanverel read access to selected files, folders, and cloud folders synced to this computer.",
+            FileAccessHelp.Summary,
             ["folder", "folders", "file", "files", "documents", "google docs", "google drive", "onedrive", "one drive",
              "icloud", "dropbox", "file access"],
             FileAccessHelp.Instructions),
