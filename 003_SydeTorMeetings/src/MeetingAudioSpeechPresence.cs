@@ -186,15 +186,22 @@ public sealed class NoOpMeetingCaptureFinalizer : IMeetingCaptureFinalizer
         MeetingCaptureSession session,
         CompletedMeetingAudio audio,
         CancellationToken cancellationToken = default) =>
-        Task.FromResult(new MeetingCaptureFinalization { Markdown = MeetingMarkdown.Build(session, audio, transcript: null) });
+        Task.FromResult(new MeetingCaptureFinalization { Markdown = MeetingMarkdown.Build(session, audio, finalization: null) });
+
+    /// <summary>With no audio to write up, an aborted capture keeps only its reason.</summary>
+    public Task<MeetingCaptureFinalization> AbortAsync(
+        MeetingCaptureSession session,
+        string reason,
+        CancellationToken cancellationToken = default) =>
+        Task.FromResult(new MeetingCaptureFinalization { Error = reason });
 }
 
 public sealed class UnavailableMeetingAudioCaptureSource : IMeetingAudioCaptureSource
 {
     public MeetingCaptureCapabilities Capabilities { get; } = new(
-        EngineName: "unsupported",
-        SystemAudioAvailable: false,
-        MicrophoneAvailable: false,
+        Platform: "unsupported",
+        SupportsSystemAudio: false,
+        SupportsMicrophone: false,
         Detail: "Meeting audio capture is not available on this platform.");
 
     public async IAsyncEnumerable<MeetingAudioFrame> CaptureAsync(
@@ -206,6 +213,7 @@ public sealed class UnavailableMeetingAudioCaptureSource : IMeetingAudioCaptureS
         await Task.CompletedTask.ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
         throw new NotSupportedException(Capabilities.Detail);
+        yield break;
     }
 }
 

@@ -52,9 +52,10 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
         // One gate serialises StartAsync and StopAsync, so only one session can be active at a
         // time.
         await _operationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        var alreadyRecording = _activeSession is not null;
         try
         {
-            if (_activeSession is not null)
+            if (alreadyRecording)
                 throw new InvalidOperationException("A meeting is already being recorded.");
             ValidateRequest(request, Capabilities);
             ResetMeters();
@@ -77,10 +78,11 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
             Publish(session, force: true);
             return session;
         }
-        catch (Exception exception)
+        catch (Exception exception) when (!alreadyRecording)
         {
             // A failed start leaves no active session behind, so the next StartAsync is not
-            // blocked by the already-recording check.
+            // blocked by the already-recording check. A start refused because a meeting is
+            // already being recorded leaves that recording alone.
             await ClearActiveAsync().ConfigureAwait(false);
             throw;
         }
@@ -112,14 +114,10 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
             await pump.WaitAsync(requestedStopToken).ConfigureAwait(false);
             var failure = _pumpFailure;
             var audio = failure is null
-                ? await _store.CompleteAsync(session.Id, cancellationToken).ConfigureAwait(false)
+                ? await _store.CompleteAudioAsync(session, cancellationToken).ConfigureAwait(false)
                 : null;
 
-            var elapsed = DateTimeOffset.UtcNow - session.StartedAtUtc;
-            var finalizationSession = session with
-            {
-                DurationMs = session.DurationMs > 0 ? session.DurationMs : (long)Math.Max(0, elapsed.TotalMilliseconds)
-            };
+            var finalizationSession = session;
             MeetingCaptureFinalization finalization;
             try
             {
@@ -140,17 +138,12 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
                     .AbortAsync(finalizationSession, finalizationFailure.Message, CancellationToken.None)
                     .ConfigureAwait(false);
             }
-            finalizationSession = finalization.Session;
 
             session = session with
             {
-                KnowledgeItemId = finalization.Document?.Id,
-                KnowledgeSaved = finalization.Document is not null,
-                Transcript = finalization.Transcript,
+                Finalization = finalization,
                 State = failure is null ? MeetingCaptureState.Completed : MeetingCaptureState.Failed,
                 Error = CombineErrors(failure?.Message, finalization.Error),
-                DurationMs = finalizationSession.DurationMs,
-                ChunkCount = finalizationSession.ChunkCount,
                 EndedAtUtc = DateTimeOffset.UtcNow
             };
             _activeSession = session;
@@ -178,7 +171,8 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
         }
         catch (Exception exception)
         {
-            await ClearActiveAsync().ConfigureAwait(false);
+            // Once the finished session was cleared above, its final snapshot stays readable.
+            await ClearActiveAsync(keepCurrent: _activeSession is null).ConfigureAwait(false);
             throw;
         }
         finally
@@ -323,6 +317,8 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
 
     private async ValueTask ClearActiveAsync(bool keepCurrent = false)
     {
+        // A capture that is cleared must also stop, or its pump would run on unobserved.
+        _captureCancellation?.Cancel();
         _captureCancellation?.Dispose();
         _captureCancellation = null;
         _capturePump = null;
@@ -381,11 +377,11 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
     }
 
     /// <summary>
-    /// Either message may be missing. For example, "a" and null give "a", and "a" and "b" give "a
-    /// b".
+    /// Either message may be missing, and a message repeated by the finaliser is kept once. For
+    /// example, "a" and null give "a", "a" and "a" give "a", and "a" and "b" give "a b".
     /// </summary>
     private static string? CombineErrors(string? first, string? second) =>
-        string.IsNullOrWhiteSpace(first) ? second : string.IsNullOrWhiteSpace(second) ? first : first + " " + second;
+        string.IsNullOrWhiteSpace(first) ? second : string.IsNullOrWhiteSpace(second) || second == first ? first : first + " " + second;
 
     public async ValueTask DisposeAsync()
     {

@@ -14,9 +14,9 @@ public sealed class SyntheticMeetingAudioCaptureSource : IMeetingAudioCaptureSou
 
     public MeetingCaptureCapabilities Capabilities { get; } = new(
         Platform: "synthetic-test",
-        CanCaptureMicrophone: true,
-        CanCaptureSystemAudio: true,
-        Limitations: "Deterministic test tones; no device audio is read.");
+        SupportsMicrophone: true,
+        SupportsSystemAudio: true,
+        Detail: "Deterministic test tones; no device audio is read.");
 
     public async IAsyncEnumerable<MeetingAudioFrame> CaptureAsync(
         MeetingCaptureRequest request,
