@@ -4,8 +4,10 @@ using Microsoft.Extensions.Hosting;
 using Lanverel.AI.AgentRuntime.ContinualObjectives;
 using Lanverel.AI.Services;
 using Lanverel.AI.Services.LanOllamaNodes;
+using Lanverel.AI.Services.Sync;
 using Lanverel.AI.Abstractions;
 using Lanverel.AI.Tools.Primitives;
+using Lanverel.Core.Abstractions.Sync;
 using Lanverel.Data;
 using SydeTor.Abstractions.Compute;
 using SydeTor.Abstractions.LlmRouting;
@@ -47,6 +49,14 @@ public static class AIServiceCollectionExtensions
         services.AddSingleton<AgenticChatService>();
         services.AddSingleton<IAgenticChatService>(sp => sp.GetRequiredService<AgenticChatService>());
         services.AddSingleton<SubscriptionCliAuthAttentionService>();
+        // The sync snapshot providers, which start a new peer from this device's data.
+        services.AddSingleton<ISyncSnapshotProvider, AgentProfileSnapshotProvider>();
+        services.AddSingleton<ISyncSnapshotProvider, EmailLabelSnapshotProvider>();
+        services.AddSingleton<ISyncSnapshotProvider, EmailLabelAssignmentSnapshotProvider>();
+        services.AddSingleton<ISyncSnapshotProvider, UserSpamFeedbackSnapshotProvider>();
+        services.AddSingleton<ISyncSnapshotProvider, KnowledgeRelationSnapshotProvider>();
+        services.AddSingleton<ISyncSnapshotProvider, MessageRecipientSnapshotProvider>();
+        services.AddSingleton<ISyncSnapshotProvider, MessageBodySnapshotProvider>();
         services.AddSingleton<ContinualObjectiveHostedService>();
         services.AddSingleton<IHostedService>(sp => sp.GetRequiredService<ContinualObjectiveHostedService>());
         return services;

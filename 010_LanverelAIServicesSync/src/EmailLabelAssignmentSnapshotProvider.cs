@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using SydeTor.Abstractions.Sync;
 using Lanverel.Core.Abstractions;
 using Lanverel.Core.Abstractions.Messaging;
 using Lanverel.Core.Models;

@@ -1,5 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Lanverel.Core.Abstractions;
+using Lanverel.Core.Abstractions.Messaging;
+using Lanverel.Core.Services.Messaging.Sync;
+using Lanverel.Data.Contacts;
+using Lanverel.Data.Messaging;
 using Lanverel.Core.Abstractions.Matters;
 using Lanverel.Data.Matters;
 using Lanverel.Data.Models;
@@ -23,6 +29,7 @@ public static class DataServiceCollectionExtensions
     {
         Directory.CreateDirectory(profileDirectory);
         services.AddSingleton(new LanverelProfile(Path.GetFullPath(profileDirectory)));
+        services.AddSingleton<IDeviceIdentityProvider, FileDeviceIdentityProvider>();
         services.AddDbContextFactory<LanverelConfigDbContext>(options =>
             options.UseSqlite($"Data Source={Path.Combine(profileDirectory, ConfigDatabaseFile)}"));
         services.AddDbContextFactory<TelemetryDbContext>(options =>
@@ -32,8 +39,18 @@ public static class DataServiceCollectionExtensions
         return services;
     }
 
-    /// <summary>Registers nothing yet: the messaging classes come with the data and sync parts.</summary>
-    public static IServiceCollection AddLanverelMessages(this IServiceCollection services) => services;
+    /// <summary>The per-account message databases, their repositories, the native sync and the data reset.</summary>
+    public static IServiceCollection AddLanverelMessages(this IServiceCollection services)
+    {
+        services.AddSingleton<MessageDbContextFactory>();
+        services.AddSingleton<IMessageAccountRepository, EfMessageAccountRepository>();
+        services.AddSingleton<IMessageFolderRepository, EfMessageFolderRepository>();
+        services.AddSingleton<IMessageRepository, EfMessageRepository>();
+        services.AddTransient<EmailProviderNativeMetadataSyncService>();
+        services.AddTransient(sp => new MessagingDataResetService(
+            sp.GetRequiredService<LanverelProfile>().Directory, sp.GetRequiredService<ILogger<MessagingDataResetService>>()));
+        return services;
+    }
 
     /// <summary>
     /// Creates the profile's databases where they are missing and makes sure Lanverel.db holds
@@ -44,6 +61,12 @@ public static class DataServiceCollectionExtensions
         await using (var telemetry = await services.GetRequiredService<IDbContextFactory<TelemetryDbContext>>().CreateDbContextAsync(ct))
         {
             await CreateMissingTablesAsync(telemetry, ct);
+        }
+
+        if (services.GetService<IDbContextFactory<ContactsDbContext>>() is { } contactsDb)
+        {
+            await using var contacts = await contactsDb.CreateDbContextAsync(ct);
+            await CreateMissingTablesAsync(contacts, ct);
         }
 
         await using var db = await services.GetRequiredService<IDbContextFactory<LanverelConfigDbContext>>().CreateDbContextAsync(ct);

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Lanverel.Core.Models.Matters;
+using Lanverel.Core.Models.Messaging;
 using Lanverel.Data.Models;
 
 namespace Lanverel.Data;
@@ -13,6 +14,7 @@ public class LanverelConfigDbContext(DbContextOptions<LanverelConfigDbContext> o
     public DbSet<AgentContinualObjective> AgentContinualObjectives => Set<AgentContinualObjective>();
     public DbSet<AgentProfile> AgentProfiles => Set<AgentProfile>();
     public DbSet<Matter> Matters => Set<Matter>();
+    public DbSet<EmailAccount> EmailAccounts => Set<EmailAccount>();
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

@@ -292,8 +292,8 @@ public sealed class EmailProviderNativeMetadataSyncService
         // Example: with only SentUtc set, both dates equal SentUtc.
         var received = provider.ReceivedUtc ?? provider.SentUtc ?? now;
         var sent = provider.SentUtc ?? received;
-        var rfcId = provider.Rfc822MessageId
-            ?? $"<{provider.ProviderMessageId}@provider.local>";
+        var rfcId = provider.Rfc822MessageId?.Trim('<', '>')
+            ?? $"{provider.ProviderMessageId}@provider.local";
 
         // The provider's thread id takes precedence. Without it this path can only derive a
         // subject-based key.
@@ -350,9 +350,10 @@ public sealed class EmailProviderNativeMetadataSyncService
 
         var from = mime.From.Mailboxes.FirstOrDefault();
         // The Message-ID header comes first, then the provider's id, then a synthetic one built
-        // from the native id.
-        var rfcId = mime.MessageId ?? provider.Rfc822MessageId
-            ?? $"<{provider.ProviderMessageId}@provider>";
+        // from the native id. Every path gives the header's form, without angle brackets, since
+        // the id keys the message's body and recipients on every device.
+        var rfcId = mime.MessageId ?? provider.Rfc822MessageId?.Trim('<', '>')
+            ?? $"{provider.ProviderMessageId}@provider.local";
         // The header indexers return the first matching header's value, or null when the header is
         // absent. References are joined with "," while Cc and Bcc use ", ".
         var message = new EmailMessage
