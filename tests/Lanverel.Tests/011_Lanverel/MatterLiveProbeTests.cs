@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Lanverel.Core.Models.Matters;
 using Lanverel.Data;
@@ -14,7 +13,7 @@ public class MatterLiveProbeTests : IClassFixture<StandInProfile>
     public MatterLiveProbeTests(StandInProfile profile)
     {
         _profile = profile;
-        using var db = Config();
+        using var db = _profile.Config();
         if (db.Matters.Any()) return;
         var endpoint = db.LlmProviderSettings.Single(p => p.ProviderName == "Ollama").Endpoint;
         // A LAN node served by the stand-in on loopback: the route off this device that waiting turns need.
@@ -54,7 +53,7 @@ public class MatterLiveProbeTests : IClassFixture<StandInProfile>
     [Fact]
     public async Task ABriefWhoseModelCallFailsIsAFallbackAndFailsTheProbe()
     {
-        await using (var db = Config())
+        await using (var db = _profile.Config())
         {
             db.FunctionPreferences.Add(new FunctionPreference { FunctionType = "matter-brief", PreferredProvider = "Ollama@stand-in", PreferredModel = "missing:latest", PinnedByUserAt = DateTime.UtcNow });
             await db.SaveChangesAsync();
@@ -71,15 +70,8 @@ public class MatterLiveProbeTests : IClassFixture<StandInProfile>
         }
         finally
         {
-            await using var db = Config();
+            await using var db = _profile.Config();
             await db.FunctionPreferences.ExecuteDeleteAsync();
         }
-    }
-
-    private LanverelConfigDbContext Config()
-    {
-        SqliteConnection.ClearAllPools();
-        return new LanverelConfigDbContext(new DbContextOptionsBuilder<LanverelConfigDbContext>()
-            .UseSqlite($"Data Source={Path.Combine(_profile.Directory, "Lanverel.db")}").Options);
     }
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Lanverel.Data;
 using Lanverel.Data.Models;
@@ -49,7 +48,7 @@ public class RoutingProbeTests(StandInProfile profile) : IClassFixture<StandInPr
     public async Task RouteMatrixPassesOnTheServedRoutesAndShowsThePolicyViolationOfABadPin()
     {
         var report = Path.Combine(profile.Directory, "matrix.json");
-        await using (var db = Config())
+        await using (var db = profile.Config())
         {
             db.FunctionPreferences.Add(new FunctionPreference { FunctionType = "summarization" });
             await db.SaveChangesAsync();
@@ -64,7 +63,7 @@ public class RoutingProbeTests(StandInProfile profile) : IClassFixture<StandInPr
 
             // The user pins classification to a model the runtime does not have: the scout keeps the
             // pin and the policy check rejects the route.
-            await using (var db = Config())
+            await using (var db = profile.Config())
             {
                 db.FunctionPreferences.Add(new FunctionPreference { FunctionType = "classification", PreferredProvider = "Ollama", PreferredModel = "missing:latest", PinnedByUserAt = DateTime.UtcNow });
                 await db.SaveChangesAsync();
@@ -76,15 +75,8 @@ public class RoutingProbeTests(StandInProfile profile) : IClassFixture<StandInPr
         }
         finally
         {
-            await using var db = Config();
+            await using var db = profile.Config();
             await db.FunctionPreferences.ExecuteDeleteAsync();
         }
-    }
-
-    private LanverelConfigDbContext Config()
-    {
-        SqliteConnection.ClearAllPools();
-        return new LanverelConfigDbContext(new DbContextOptionsBuilder<LanverelConfigDbContext>()
-            .UseSqlite($"Data Source={Path.Combine(profile.Directory, "Lanverel.db")}").Options);
     }
 }

@@ -38,6 +38,14 @@ public sealed class StandInProfile : IAsyncLifetime
         SqliteConnection.ClearAllPools();
     }
 
+    /// <summary>The profile's Lanverel.db, opened after the pools let go of it.</summary>
+    public LanverelConfigDbContext Config()
+    {
+        SqliteConnection.ClearAllPools();
+        return new LanverelConfigDbContext(new DbContextOptionsBuilder<LanverelConfigDbContext>()
+            .UseSqlite($"Data Source={Path.Combine(Directory, "Lanverel.db")}").Options);
+    }
+
     public async Task DisposeAsync()
     {
         if (_server is not null) await _server.DisposeAsync();
