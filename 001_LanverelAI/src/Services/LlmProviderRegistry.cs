@@ -8,8 +8,6 @@ public sealed class LlmProviderRegistry : ILlmProviderRegistry
 {
     private readonly ConcurrentDictionary<string, ILlmProvider> _providers = new(StringComparer.OrdinalIgnoreCase);
 
-    public IReadOnlyList<ILlmProvider> Providers => _providers.Values.ToList();
-
     public void RegisterProvider(ILlmProvider provider) => _providers[provider.ProviderName] = provider;
 
     public ILlmProvider? GetProvider(string providerName) => _providers.GetValueOrDefault(providerName);

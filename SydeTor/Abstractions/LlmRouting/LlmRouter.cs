@@ -100,8 +100,6 @@ public interface ILlmProviderRegistry
     void RegisterProvider(ILlmProvider provider);
 
     ILlmProvider? GetProvider(string providerName);
-
-    IReadOnlyList<ILlmProvider> Providers { get; }
 }
 
 /// <summary>Waits for the first check of the subscription command-line connections.</summary>
