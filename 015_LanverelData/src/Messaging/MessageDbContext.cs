@@ -31,6 +31,9 @@ public class MessageDbContext(DbContextOptions<MessageDbContext> options) : DbCo
 /// <summary>Opens the message database of an account.</summary>
 public sealed class MessageDbContextFactory(LanverelProfile profile)
 {
+    // The databases whose schema this process has already made sure of.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> _ensured = new();
+
     public string DatabasePath(EmailAccount account)
         => Path.Combine(profile.Directory, "Accounts", account.Id.ToString("D"), "messages.db");
 
@@ -40,9 +43,10 @@ public sealed class MessageDbContextFactory(LanverelProfile profile)
         var path = DatabasePath(account);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var db = new MessageDbContext(new DbContextOptionsBuilder<MessageDbContext>().UseSqlite($"Data Source={path}").Options);
-        if (ensureSchema)
+        if (ensureSchema && !(_ensured.ContainsKey(path) && File.Exists(path)))
         {
             await DataServiceCollectionExtensions.CreateMissingTablesAsync(db);
+            _ensured[path] = true;
         }
         return db;
     }
