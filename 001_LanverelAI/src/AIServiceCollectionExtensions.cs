@@ -29,6 +29,7 @@ public static class AIServiceCollectionExtensions
         services.AddSingleton<ILlmProviderRegistry, LlmProviderRegistry>();
         services.AddSingleton<ILlmProvider>(sp => new OllamaLlmProvider(sp.GetRequiredService<IHttpClientFactory>(), sp.GetRequiredService<IDbContextFactory<LanverelConfigDbContext>>()));
         services.AddSingleton<ILanOllamaNodeService, LanOllamaNodeService>();
+        services.AddSingleton<ILlmRouteContextWindowObservations, LlmRouteContextWindowObservations>();
         services.AddSingleton<ILlmSettingsProvider, LlmSettingsProvider>();
         services.AddScoped<ILocalLlmModelInventoryService, LocalLlmModelInventoryService>();
         services.AddSingleton<ILlmRouteLoadTracker>(sp => new LlmRouteLoadTracker(sp.GetRequiredService<TimeProvider>()));

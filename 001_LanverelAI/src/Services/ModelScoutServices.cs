@@ -241,11 +241,7 @@ public sealed class LocalLlmModelInventoryService(ILlmSettingsProvider settings,
                 var models = new List<LocalLlmModelInfo>();
                 foreach (var name in tags?["models"]?.AsArray().Select(m => m!["name"]!.GetValue<string>()) ?? [])
                 {
-                    using var response = await http.PostAsJsonAsync(new Uri(endpoint, "api/show"), new { model = name }, ct);
-                    var show = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<JsonObject>(ct) : null;
-                    var tools = show?["capabilities"]?.AsArray().Any(c => c?.GetValue<string>() == "tools");
-                    var context = (show?["model_info"] as JsonObject)?.FirstOrDefault(p => p.Key.EndsWith("context_length", StringComparison.Ordinal)).Value?.GetValue<int>();
-                    models.Add(new LocalLlmModelInfo(name, tools ?? false, context));
+                    models.Add(await ShowAsync(http, endpoint, name, ct));
                 }
                 inventories.Add(new LocalLlmProviderInventory(row.ProviderName, row.Endpoint!, true, models));
             }
@@ -255,6 +251,16 @@ public sealed class LocalLlmModelInventoryService(ILlmSettingsProvider settings,
             }
         }
         return inventories;
+    }
+
+    /// <summary>What an Ollama runtime's /api/show reports of one model: its tool support and context length.</summary>
+    internal static async Task<LocalLlmModelInfo> ShowAsync(HttpClient http, Uri endpoint, string name, CancellationToken ct)
+    {
+        using var response = await http.PostAsJsonAsync(new Uri(endpoint, "api/show"), new { model = name }, ct);
+        var show = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<JsonObject>(ct) : null;
+        var tools = show?["capabilities"]?.AsArray().Any(c => c?.GetValue<string>() == "tools");
+        var context = (show?["model_info"] as JsonObject)?.FirstOrDefault(p => p.Key.EndsWith("context_length", StringComparison.Ordinal)).Value?.GetValue<int>();
+        return new LocalLlmModelInfo(name, tools ?? false, context);
     }
 }
 

@@ -201,6 +201,8 @@ public interface ILlmSettingsProvider
 /// <summary>The context windows seen loaded on each route.</summary>
 public interface ILlmRouteContextWindowObservations
 {
+    void Record(string provider, string model, int window);
+
     bool TryGet(string provider, string model, out int window);
 }
 

@@ -51,13 +51,17 @@ public class RoutingProbeTests(StandInProfile profile) : IClassFixture<StandInPr
         await using (var db = profile.Config())
         {
             db.FunctionPreferences.Add(new FunctionPreference { FunctionType = "summarization" });
+            // A LAN node served by the stand-in on loopback, for the LAN probe.
+            var endpoint = db.LlmProviderSettings.Single(p => p.ProviderName == "Ollama").Endpoint;
+            db.LlmProviderSettings.Add(new LlmProviderSettings { ProviderName = "Ollama@stand-in", IsEnabled = true, Endpoint = endpoint, UpdatedAt = DateTime.UtcNow });
             await db.SaveChangesAsync();
         }
         try
         {
-            var (code, output, _) = await Harness.RunAsync("--route-matrix", "--no-lan-probe", "--profile", profile.Directory, "--output", report);
+            var (code, output, _) = await Harness.RunAsync("--route-matrix", "--profile", profile.Directory, "--output", report);
             Assert.True(code == 0, output);
-            Assert.Contains("PASS assistant-evidence-workspace-waiting: Ollama/stand-in:latest [evidence-workspace", output);
+            Assert.Contains("LAN Ollama@stand-in: Online, 1 model(s); loaded windows: stand-in:latest=32768", output);
+            Assert.Contains("PASS assistant-evidence-workspace-waiting: Ollama@stand-in/stand-in:latest [evidence-workspace", output);
             Assert.Contains("PASS route writers (steady-state): 1 route change(s); summarization=Ollama/stand-in:latest", output);
             Assert.Contains("round 1 local-runtime-pass: summarization unset -> Ollama/stand-in:latest", output);
 
@@ -77,6 +81,7 @@ public class RoutingProbeTests(StandInProfile profile) : IClassFixture<StandInPr
         {
             await using var db = profile.Config();
             await db.FunctionPreferences.ExecuteDeleteAsync();
+            await db.LlmProviderSettings.Where(p => p.ProviderName == "Ollama@stand-in").ExecuteDeleteAsync();
         }
     }
 }

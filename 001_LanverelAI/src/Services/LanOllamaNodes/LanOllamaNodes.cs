@@ -37,7 +37,8 @@ public sealed class LanOllamaNodeService(
     ILlmSettingsProvider settings,
     ILlmProviderRegistry registry,
     IHttpClientFactory httpClients,
-    IDbContextFactory<LanverelConfigDbContext> configDb) : ILanOllamaNodeService
+    IDbContextFactory<LanverelConfigDbContext> configDb,
+    ILlmRouteContextWindowObservations windows) : ILanOllamaNodeService
 {
     private readonly ConcurrentDictionary<Guid, LanOllamaNodeStatus> _tracked = new();
 
@@ -66,6 +67,13 @@ public sealed class LanOllamaNodeService(
     {
         var status = _tracked[nodeId];
         var models = await registry.GetProvider(status.Node.ProviderName)!.ListModelsAsync(ct);
+        using var http = httpClients.CreateClient(status.Node.ProviderName);
+        var endpoint = new Uri(status.Node.Endpoint.TrimEnd('/') + "/");
+        foreach (var model in models)
+        {
+            var info = await LocalLlmModelInventoryService.ShowAsync(http, endpoint, model, ct);
+            if (info.ContextLength is { } window) windows.Record(status.Node.ProviderName, model, window);
+        }
         var availability = new LanOllamaNodeAvailability(models.Count > 0 ? LanOllamaNodeState.Online : LanOllamaNodeState.Offline, models);
         _tracked[nodeId] = status with { Availability = availability };
         return availability;
