@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Schema;
+using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using Lanverel.AI.AgentRuntime.ContinualObjectives;
 using Lanverel.AI.Services.Routing;
@@ -217,6 +218,10 @@ public sealed class AgenticChatService(
         return granted;
     }
 
+    /// <summary>Whether the text holds the term as a whole word or phrase, in any case.</summary>
+    private static bool Names(string text, string term)
+        => Regex.IsMatch(text, $@"(?<!\w){Regex.Escape(term)}(?!\w)", RegexOptions.IgnoreCase);
+
     private async Task<List<ChatMessage>> BuildMessagesAsync(string conversationId, string message, CurrentViewSnapshot? currentView, CancellationToken ct)
     {
         var system = new List<string>
@@ -232,7 +237,7 @@ public sealed class AgenticChatService(
             else if (injector == "applicationHelp")
             {
                 var topics = help.SelectMany(h => h.Topics)
-                    .Where(t => message.Contains(t.Title, StringComparison.OrdinalIgnoreCase) || t.Keywords.Any(k => message.Contains(k, StringComparison.OrdinalIgnoreCase)))
+                    .Where(t => Names(message, t.Title) || t.Keywords.Any(k => Names(message, k)))
                     .Take(5)
                     .Select(t => $"- {t.Title} ({t.Link}): {t.Summary}")
                     .ToList();

@@ -20,3 +20,8 @@ public enum LogStormStatus
     Active,
     Ended
 }
+
+/// <summary>One storm of a repeating exception, from the line that opened it until it cools off.</summary>
+public sealed class LogStormIncident
+{
+}

@@ -37,13 +37,13 @@ public sealed class MessageDbContextFactory(LanverelProfile profile)
     public string DatabasePath(EmailAccount account)
         => Path.Combine(profile.Directory, "Accounts", account.Id.ToString("D"), "messages.db");
 
-    /// <summary>With ensureSchema, a missing database or table is created first; readers that only look pass false.</summary>
+    /// <summary>A missing database is created with its tables; with ensureSchema, so is a missing table. Readers that only look pass false.</summary>
     public async Task<MessageDbContext> CreateAsync(EmailAccount account, bool ensureSchema = true)
     {
         var path = DatabasePath(account);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var db = new MessageDbContext(new DbContextOptionsBuilder<MessageDbContext>().UseSqlite($"Data Source={path}").Options);
-        if (ensureSchema && !(_ensured.ContainsKey(path) && File.Exists(path)))
+        if (!File.Exists(path) || (ensureSchema && !_ensured.ContainsKey(path)))
         {
             await DataServiceCollectionExtensions.CreateMissingTablesAsync(db);
             _ensured[path] = true;

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace SydeTor.Abstractions.Computer;
 
 /// <summary>The host computer a coding agent may look at and act on: browser tabs and desktop windows.</summary>
@@ -18,6 +20,8 @@ public sealed record DesktopWindowInfo(string Id, string Title);
 
 public sealed record BrowserScreenshot
 {
+    /// <summary>Travels beside the serialized value, never inside it.</summary>
+    [JsonIgnore]
     public string? PngBase64 { get; init; }
 }
 
@@ -28,6 +32,8 @@ public sealed record BrowserObservation(string TabId)
 
 public sealed record ComputerObservation(string WindowId)
 {
+    /// <summary>Travels beside the serialized value, never inside it.</summary>
+    [JsonIgnore]
     public string? PngBase64 { get; init; }
 }
 

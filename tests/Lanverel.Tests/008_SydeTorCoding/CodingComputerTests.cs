@@ -1,3 +1,4 @@
+using System.Text.Json;
 using SydeTor.Abstractions.Computer;
 using SydeTor.Coding.Computer;
 
@@ -17,6 +18,8 @@ public class CodingComputerTests
         var observed = await proxy.BrowserObserveAsync("tab-1");
         Assert.Equal("tab-1", observed.TabId);
         Assert.Equal("browser-png:tab-1", observed.Screenshot.PngBase64);
+        // The image travels beside the reply's JSON value, not inside it.
+        Assert.DoesNotContain("png", JsonSerializer.Serialize(observed, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
         var acted = await proxy.BrowserActAsync(batch);
         Assert.True(acted.Succeeded);
         Assert.Equal("act-png:tab-1", acted.Observation!.PngBase64);

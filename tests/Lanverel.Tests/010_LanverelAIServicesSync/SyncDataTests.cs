@@ -102,6 +102,11 @@ public sealed class SyncDataTests : IAsyncLifetime
         var provider = Provider("EmailLabel");
         Assert.Equal(0, await provider.EstimateRowCountAsync(new SnapshotContext("not-a-guid")));
         Assert.Empty(await provider.EnumerateSnapshotAsync(new SnapshotContext(Guid.NewGuid().ToString())).ToListAsync());
+        // An account with no mail database yet has an empty snapshot.
+        var fresh = new EmailAccount { EmailAddress = "new@example.com", Provider = "Gmail" };
+        await _services.GetRequiredService<IMessageAccountRepository>().SaveAsync(fresh);
+        Assert.Equal(0, await provider.EstimateRowCountAsync(new SnapshotContext(fresh.Id.ToString())));
+        Assert.Empty(await provider.EnumerateSnapshotAsync(new SnapshotContext(fresh.Id.ToString())).ToListAsync());
     }
 
     [Fact]

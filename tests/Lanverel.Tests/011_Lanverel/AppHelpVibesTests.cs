@@ -1,7 +1,15 @@
 using System.Net;
 using System.Net.Sockets;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Lanverel.AI;
+using Lanverel.AI.Services;
 using Lanverel.App.Components.Shared.Help;
+using Lanverel.Core;
+using Lanverel.Data;
+using SydeTor.Abstractions.LlmRouting;
+using SydeTor.Agent.Runtime;
 using Lanverel.App.Services.Vibes;
 
 namespace Lanverel.Tests.AssistantHarness;
@@ -42,6 +50,40 @@ public class AppHelpVibesTests
 
         Assert.Equal(HelpRegistry.Topics.Count(t => t.Available), topics.Count);
         Assert.All(topics, topic => Assert.Equal(topic.Title, HelpRegistry.ResolveTopic(topic.Link["/help/".Length..]).Title));
+    }
+
+    [Fact]
+    public async Task TheAssistantIsGivenTheHelpTopicsItsQuestionNamesAsWholeWords()
+    {
+        var router = new CapturingRouter();
+        await using var services = new ServiceCollection()
+            .AddLogging()
+            .AddLanverelCore(new ConfigurationBuilder().Build())
+            .AddLanverelSqliteData(Harness.TempDirectory())
+            .AddLanverelAI()
+            .AddSingleton<IApplicationHelpCatalog, DesktopApplicationHelpCatalog>()
+            .Replace(ServiceDescriptor.Scoped<ILlmRouter>(_ => router))
+            .BuildServiceProvider();
+        await services.InitializeLanverelDatabaseAsync();
+        var chat = services.GetRequiredService<IAgenticChatService>();
+
+        await foreach (var _ in chat.SendAsync(await chat.StartConversationAsync(), "Can you explain how to share my Dropbox folder?", AgentCommunicationScope.UserRequested("test"))) { }
+
+        Assert.Contains("- Files & folders (", router.System);
+        Assert.DoesNotContain("- Assistant (", router.System);
+    }
+
+    private sealed class CapturingRouter : ILlmRouter
+    {
+        public string System { get; private set; } = "";
+
+        public Task<LlmModelSelection> SelectOptimalModelAsync(string functionType, string prompt, LlmRouterOptions options) => throw new NotSupportedException();
+
+        public Task<ChatToolUseResponse> ChatWithToolsAsync(string functionType, ChatToolUseRequest request, CancellationToken cancellationToken)
+        {
+            System = request.Messages[0].Content;
+            return Task.FromResult(new ChatToolUseResponse { Provider = "test", Model = "test", Text = "ok" });
+        }
     }
 
     [Fact]
