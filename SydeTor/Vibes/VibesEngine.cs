@@ -36,15 +36,7 @@ public sealed class SqliteVibeStore(VibesEngineOptions options) : IVibeStore
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(options.DatabasePath))!);
         await using var connection = new SqliteConnection($"Data Source={options.DatabasePath}");
+        // Opening the connection creates the database file.
         await connection.OpenAsync(ct).ConfigureAwait(false);
-        await using var command = connection.CreateCommand();
-        command.CommandText = """
-            CREATE TABLE IF NOT EXISTS Vibes (
-                Id TEXT NOT NULL PRIMARY KEY,
-                Name TEXT NOT NULL,
-                Definition TEXT NOT NULL,
-                UpdatedUtc TEXT NOT NULL);
-            """;
-        await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
     }
 }

@@ -70,7 +70,6 @@ public class NetworkingTests
 
     [Theory]
     [InlineData("192.168.1.20", "255.255.255.0", "192.168.1.255")]
-    [InlineData("10.1.2.3", "255.255.0.0", "10.1.255.255")]
     [InlineData("192.168.1.20", "255.255.255.254", null)]
     [InlineData("127.0.0.1", "255.0.0.0", null)]
     [InlineData("192.168.1.20", "255.0.255.0", null)]

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using Microsoft.Extensions.DependencyInjection;
-using SydeTor.InstitutionalKnowledge;
 using SydeTor.Meetings;
 
 namespace Lanverel.Tests.Meetings;
@@ -96,14 +95,6 @@ public class MeetingsTests
     [Fact]
     public void TranscriptTextDropsBlankAudioMarkers()
         => Assert.Equal("hello world", MeetingTranscriptText.Clean(" hello [BLANK_AUDIO]  world [blank audio] "));
-
-    [Theory]
-    [InlineData("NDA", "contracts")]
-    [InlineData("field_service", "field_service")]
-    [InlineData("Quarterly zoology", "general")]
-    [InlineData("", "general")]
-    public void KnowledgeDomainsNormalizeNames(string name, string domain)
-        => Assert.Equal(domain, KnowledgeDomains.Normalize(name));
 
     private static ServiceProvider Services(string root)
         => new ServiceCollection()

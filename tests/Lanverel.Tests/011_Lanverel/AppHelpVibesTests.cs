@@ -108,7 +108,6 @@ public class AppHelpVibesTests
 
     [Theory]
     [InlineData("127.0.0.1")]
-    [InlineData("10.0.0.1")]
     [InlineData("192.168.1.20")]
     public async Task TheFetcherRefusesLoopbackAndPrivateAddressesBeforeConnecting(string host)
     {

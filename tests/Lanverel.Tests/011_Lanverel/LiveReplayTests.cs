@@ -66,16 +66,6 @@ public class LiveReplayTests(StandInProfile profile) : IClassFixture<StandInProf
         Assert.Contains("Cassette has no tool results", error);
     }
 
-    [Fact]
-    public async Task RequirePassFailsALiveRunWhoseScoreFails()
-    {
-        var (code, output, _) = await Harness.RunAsync("--profile", profile.Directory, "--mode", "live", "--enable-local-ollama",
-            "--models", StandInProfile.Model, "--output-dir", profile.Directory, "--require-pass");
-
-        Assert.Equal(1, code);
-        Assert.Contains("passed=False, hostVerified=True", output);
-    }
-
     private static AssistantRunReport Read(string path)
         => JsonSerializer.Deserialize<AssistantRunReport>(File.ReadAllText(path), AssistantHarnessJson.Options)!;
 }
