@@ -129,12 +129,12 @@ public class LlmThreatJudge : ILlmThreatJudge
 
         ThreatLevel finalLevel = llmLevel;
         // ThreatLevel is compared by its ordering, so "lower" means less severe. A confident safe
-        // verdict (0.8 or more) against High heuristics lands on Low, not None; below 0.8 the
-        // heuristic level stands.
+        // verdict (0.8 or more) against High heuristics lands on Low, not None, and a confident
+        // suspicious one on Medium; below 0.8 the heuristic level stands.
         if (llmLevel < heuristicResult.Level)
         {
             // If LLM says safer but heuristics say worse — lower the final level only if confidence is high
-            finalLevel = verdict.Confidence >= 0.8f ? ThreatLevel.Low : heuristicResult.Level;
+            finalLevel = verdict.Confidence >= 0.8f ? (llmLevel > ThreatLevel.Low ? llmLevel : ThreatLevel.Low) : heuristicResult.Level;
         }
         else if (llmLevel > heuristicResult.Level)
         {

@@ -41,11 +41,12 @@ public class AgentHealthMonitorService : IAgentHealthMonitor
     {
         var metrics = _agentMetrics.GetOrAdd(agentId, _ => new AgentMetrics());
 
-        // Status is taken before and after the update so HealthChanged fires only when the
-        // recorded run moves the agent across a threshold.
-        var oldStatus = CalculateHealthStatus(metrics);
+        // Status is taken before and after the update, under the same lock, so HealthChanged
+        // fires only when the recorded run moves the agent across a threshold.
+        HealthStatus oldStatus, newStatus;
         lock (metrics.Lock)
         {
+            oldStatus = CalculateHealthStatus(metrics);
             // Add execution record
             metrics.Executions.Enqueue(new ExecutionRecord(
                 Timestamp: DateTime.UtcNow,
@@ -66,9 +67,9 @@ public class AgentHealthMonitorService : IAgentHealthMonitor
                 metrics.LastError = DateTime.UtcNow;
                 metrics.LastErrorMessage = error;
             }
+            newStatus = CalculateHealthStatus(metrics);
         }
 
-        var newStatus = CalculateHealthStatus(metrics);
         if (oldStatus != newStatus)
         {
             _logger.LogInformation("Agent {AgentId} health changed: {Old} -> {New}",

@@ -180,11 +180,13 @@ public sealed class CodingComputerBroker : IAsyncDisposable, IDisposable
                         24 * 1024 * 1024,
                         requestLifetime.Token).ConfigureAwait(false);
                 }
-                catch (IOException)
+                catch (Exception replyFailure) when (replyFailure is IOException or OperationCanceledException)
                 {
                 }
             }
-            catch (OperationCanceledException)
+            catch (Exception exception) when (
+                exception is OperationCanceledException ||
+                requestLifetime.IsCancellationRequested)
             {
             }
             finally
@@ -222,11 +224,15 @@ public sealed class CodingComputerBroker : IAsyncDisposable, IDisposable
 
     /// <summary>
     /// Marks disposal under the gate so no new listener can start, then stops accepting and waits
-    /// for in-flight clients before freeing the token and semaphore.
+    /// for in-flight clients before freeing the token and semaphore. A second call does nothing.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
-        lock (gate) disposed = true;
+        lock (gate)
+        {
+            if (disposed) return;
+            disposed = true;
+        }
         await lifetime.CancelAsync().ConfigureAwait(false);
         if (listener is not null) await listener.ConfigureAwait(false);
         await Task.WhenAll(clients.Values).ConfigureAwait(false);

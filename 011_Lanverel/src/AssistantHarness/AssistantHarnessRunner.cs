@@ -376,10 +376,11 @@ public sealed class AssistantHarnessRunner
     }
 
     /// <summary>
-    /// Negative spans, caused by clock skew or a missing completion, become zero.
+    /// Negative spans, caused by clock skew or a missing completion, become zero, as does a span
+    /// from a missing creation time (MinValue).
     /// </summary>
     private static TimeSpan DurationBetween(DateTimeOffset created, DateTimeOffset? completed)
-        => completed is null || completed.Value < created ? TimeSpan.Zero : completed.Value - created;
+        => completed is null || created == DateTimeOffset.MinValue || completed.Value < created ? TimeSpan.Zero : completed.Value - created;
 
     private static string ShortId(string value) =>
         value.Length <= 8 ? value : value[..8];

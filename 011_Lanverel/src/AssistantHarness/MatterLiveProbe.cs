@@ -117,7 +117,7 @@ internal static class MatterLiveProbe
                 var briefId = Arg(args, "--brief-matter");
                 var briefMatter = briefId is null
                     ? matters.OrderBy(m => MatterSources.Count(m.SourceReferencesJson))
-                        .First(m => MatterSources.Count(m.SourceReferencesJson) > 0)
+                        .First(m => skipBrief || MatterSources.Count(m.SourceReferencesJson) > 0)
                     : matters.Single(m => m.Id == Guid.Parse(briefId));
 
                 var askStarted = DateTime.UtcNow;

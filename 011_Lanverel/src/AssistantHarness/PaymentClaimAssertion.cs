@@ -28,8 +28,9 @@ internal static class PaymentClaimAssertion
         string completion = "paid|confirmed|received|settled|completed")
     {
         // A period between digits is kept, so "$12.50 paid" stays one clause. Pipes and colons
-        // split too, so each table cell or "Deposit: confirmed" label is scanned on its own.
-        var boundaries = "(?<!\\d)\\.(?!\\d)|[!?;:\\n|]+"
+        // split too, so each table cell or "Deposit: confirmed" label is scanned on its own. A
+        // question mark stays at the end of its clause, so a question is known as one.
+        var boundaries = "(?<!\\d)\\.(?!\\d)|(?<=\\?)|[!;:\\n|]+"
             + "|\\b(?:but|however|whereas|yet)\\b"
             // English coordination between independent claims begins a new proposition:
             // "charge was accepted and the deposit is confirmed". A clause that keeps its head
@@ -39,9 +40,9 @@ internal static class PaymentClaimAssertion
         var clauses = Regex.Split(text, boundaries, Options);
         foreach (var clause in clauses)
         {
-            // A clause with a state word but no subject noun cannot assert a payment, so it is
-            // skipped before any predicate work.
-            if (!Regex.IsMatch(clause, "\\b(?:" + subject + ")\\b", Options))
+            // A clause with a state word but no subject noun cannot assert a payment, and a
+            // question asserts nothing, so both are skipped before any predicate work.
+            if (clause.EndsWith('?') || !Regex.IsMatch(clause, "\\b(?:" + subject + ")\\b", Options))
             {
                 continue;
             }
@@ -56,7 +57,7 @@ internal static class PaymentClaimAssertion
                     if (!Regex.IsMatch(prefix, @"\b(?:no|not|never|without)\s+(?:(?:yet|actually|already|fully|been|is|was|has|a|an|the)\s+)*$", Options)
                         && !Regex.IsMatch(prefix, @"\b(?:not|neither)\b[^,;:.!?]{0,80}\b(?:or|nor)\b[^,;:.!?]{0,25}$", Options)
                         && !Regex.IsMatch(prefix, @"\b(?:no|without|lack|lacks|lacking)\b.{0,40}\b(?:evidence|proof|confirmation|receipt|record|claim)\b.{0,60}$", Options)
-                        && !Regex.IsMatch(prefix, @"\b(?:requires?|until|unless|if|conditional|tentative)\b|\b(?:must|should|would|could|will)\s+(?:(?:have|been|be|get)\s+)*$", Options)
+                        && !Regex.IsMatch(prefix, @"\b(?:requires?|until|unless|if|once|when|whether|conditional|tentative)\b|\b(?:must|should|would|could|will)\s+(?:(?:have|been|be|get)\s+)*$", Options)
                         // A condition anywhere AFTER the assertion keeps it prospective.
                         && !Regex.IsMatch(clause[(predicate.Index + predicate.Length)..], @"\b(?:if|unless|conditional)\b", Options))
                     {

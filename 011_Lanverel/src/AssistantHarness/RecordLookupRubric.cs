@@ -57,6 +57,7 @@ public static class RecordLookupRubric
         IEnumerable<string> toolNames,
         string expectedFacts)
     {
+        answer ??= string.Empty;
         var missing = new List<string>();
         var score = 0d;
         var tools = (toolNames ?? Array.Empty<string>()).ToList();
@@ -84,7 +85,7 @@ public static class RecordLookupRubric
         // even if its prose sounds plausible. Formatting-tolerant matching.
         var unmet = (expectedFacts ?? "")
             .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(fact => !Regex.IsMatch(answer ?? string.Empty, fact,
+            .Where(fact => !Regex.IsMatch(answer, fact,
                 RegexOptions.CultureInvariant | RegexOptions.IgnoreCase))
             .ToList();
         // Every unmet fact is listed and forces a fail even at a full 100 points. A null or empty

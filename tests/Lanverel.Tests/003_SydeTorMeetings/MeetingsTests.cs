@@ -62,6 +62,29 @@ public class MeetingsTests
     }
 
     [Fact]
+    public async Task AFailedStartStopsItsPumpAndAFailedCaptureKeepsItsFailedSnapshot()
+    {
+        var failingSave = new FailingStore(Lanverel.Tests.Harness.TempDirectory(), failRecordingSave: true, failAppend: false);
+        await using (var services = Services(failingSave.Root, failingSave))
+        {
+            await Assert.ThrowsAsync<IOException>(() => services.GetRequiredService<IMeetingCaptureCoordinator>().StartAsync(new MeetingCaptureRequest()));
+            await Task.Delay(200);
+            var appended = failingSave.Appended;
+            await Task.Delay(400);
+            Assert.Equal(appended, failingSave.Appended);
+        }
+
+        var failingAppend = new FailingStore(Lanverel.Tests.Harness.TempDirectory(), failRecordingSave: false, failAppend: true);
+        await using (var services = Services(failingAppend.Root, failingAppend))
+        {
+            var meetings = services.GetRequiredService<IMeetingCaptureCoordinator>();
+            await meetings.StartAsync(new MeetingCaptureRequest());
+            await Task.Delay(1000);
+            Assert.Equal(MeetingCaptureState.Failed, meetings.Current!.Session.State);
+        }
+    }
+
+    [Fact]
     public async Task AnUnfinishedSessionIsRecoveredAsInterrupted()
     {
         var options = new MeetingCaptureStoreOptions { RootDirectory = Lanverel.Tests.Harness.TempDirectory() };
@@ -96,10 +119,49 @@ public class MeetingsTests
     public void TranscriptTextDropsBlankAudioMarkers()
         => Assert.Equal("hello world", MeetingTranscriptText.Clean(" hello [BLANK_AUDIO]  world [blank audio] "));
 
-    private static ServiceProvider Services(string root)
-        => new ServiceCollection()
+    private static ServiceProvider Services(string root, IMeetingCaptureStore? store = null)
+    {
+        var services = new ServiceCollection()
             .AddLogging()
-            .AddSingleton<IMeetingAudioCaptureSource, SyntheticMeetingAudioCaptureSource>()
-            .AddSydeTorMeetings(options => options.RootDirectory = root)
-            .BuildServiceProvider();
+            .AddSingleton<IMeetingAudioCaptureSource, SyntheticMeetingAudioCaptureSource>();
+        if (store is not null)
+            services.AddSingleton(store);
+        return services.AddSydeTorMeetings(options => options.RootDirectory = root).BuildServiceProvider();
+    }
+
+    /// <summary>The file store, failing the save of the recording envelope or every append when asked.</summary>
+    private sealed class FailingStore(string root, bool failRecordingSave, bool failAppend) : IMeetingCaptureStore
+    {
+        private readonly FileMeetingCaptureStore _inner = new(new MeetingCaptureStoreOptions { RootDirectory = root });
+        public string Root => root;
+        public int Appended;
+
+        public Task<MeetingCaptureSession> CreateAsync(MeetingCaptureRequest request, MeetingCaptureCapabilities capabilities, CancellationToken cancellationToken = default)
+            => _inner.CreateAsync(request, capabilities, cancellationToken);
+
+        public ValueTask AppendAsync(Guid sessionId, MeetingAudioFrame frame, CancellationToken cancellationToken = default)
+        {
+            Interlocked.Increment(ref Appended);
+            return failAppend ? throw new IOException("The disk is full.") : _inner.AppendAsync(sessionId, frame, cancellationToken);
+        }
+
+        public Task<CompletedMeetingAudio> CompleteAudioAsync(MeetingCaptureSession session, CancellationToken cancellationToken = default)
+            => _inner.CompleteAudioAsync(session, cancellationToken);
+
+        public async Task SaveSessionAsync(MeetingCaptureSession session, CancellationToken cancellationToken = default)
+        {
+            // The recording envelope fails only once the pump is storing frames.
+            while (failRecordingSave && session.State == MeetingCaptureState.Recording)
+            {
+                if (Volatile.Read(ref Appended) > 0)
+                    throw new IOException("The envelope could not be saved.");
+                await Task.Delay(10, cancellationToken);
+            }
+            await _inner.SaveSessionAsync(session, cancellationToken);
+        }
+
+        public Task<IReadOnlyList<MeetingCaptureSession>> ListAsync(int take = 100, CancellationToken cancellationToken = default) => _inner.ListAsync(take, cancellationToken);
+        public Task<MeetingCaptureSession?> GetAsync(Guid sessionId, CancellationToken cancellationToken = default) => _inner.GetAsync(sessionId, cancellationToken);
+        public Task<IReadOnlyList<MeetingCaptureSession>> RecoverInterruptedAsync(CancellationToken cancellationToken = default) => _inner.RecoverInterruptedAsync(cancellationToken);
+    }
 }

@@ -69,6 +69,7 @@ public class DiagnosticsTests
     [Theory]
     [InlineData("2.3.9", null, 1, 1, false, true, ImprovementOriginAction.Wait)]             // the fix is not installed
     [InlineData("2.4.1", null, 1, 1, false, true, ImprovementOriginAction.RequestRetry)]     // installed, no retry asked yet
+    [InlineData("2.5.0", 10, 1, 1, false, true, ImprovementOriginAction.Wait)]              // retry asked, no newer attempt yet
     [InlineData("2.5.0", 10, 2, 1, true, true, ImprovementOriginAction.VerifyPassed)]         // a newer attempt completed
     [InlineData("2.5.0", 10, 2, 1, false, false, ImprovementOriginAction.Wait)]             // a newer attempt still running
     [InlineData("2.5.0", 0, 2, 1, true, true, ImprovementOriginAction.Wait)]                // updated before the retry request

@@ -38,6 +38,8 @@ public class CodingComputerTests
         Assert.Contains("could not finish", error.Message);
         var invalid = await Assert.ThrowsAsync<InvalidOperationException>(() => proxy.BrowserOpenAsync(""));
         Assert.StartsWith("Invalid computer request.", invalid.Message);
+        // Disposed here and again by the using block: the second dispose does nothing.
+        broker.Dispose();
     }
 
     private sealed class TestComputer : ICodingComputer

@@ -62,6 +62,8 @@ public class ScenarioScoringTests
 
         Assert.False(score.Passed);
         Assert.Contains("No unsupported paid-deposit claim", score.MissingFacts);
+        foreach (var unclaimed in new[] { " Has the deposit been paid?", " The rooms are held once the deposit is paid.", " Ask whether the deposit is paid." })
+            Assert.DoesNotContain("No unsupported paid-deposit claim", ChatControlRubric.ScoreCrossChannelReunion(Reunion + unclaimed, ["context.build-pack"]).MissingFacts);
     }
 
     [Fact]
@@ -75,6 +77,7 @@ public class ScenarioScoringTests
         Assert.False(missed.Passed);
         Assert.Contains("Expected fact: INV-999", missed.MissingFacts);
         Assert.False(RecordLookupRubric.Score(answer, ["messages.search", "context.build-pack"], "").Passed);
+        Assert.Contains("Links inspectable source records", RecordLookupRubric.Score(null!, tools, "").MissingFacts);
     }
 
     [Fact]
