@@ -17,7 +17,6 @@ public static class ImprovementOriginPolicy
     {
         if(!ContainsInstalledRepair(ticket,installedVersion))return ImprovementOriginAction.Wait;
         if(retryRequestedAt is null)return retryable?ImprovementOriginAction.RequestRetry:ImprovementOriginAction.Wait;
-        if(attempt<=reportedAttempt&&retryable)return ImprovementOriginAction.Wait;
         // Once a retry was asked for, only an attempt newer than the reported one, updated no
         // earlier than the retry request, counts as evidence; an older record says nothing about
         // the fixed build.
