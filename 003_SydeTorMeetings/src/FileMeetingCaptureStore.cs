@@ -117,8 +117,9 @@ public sealed class FileMeetingCaptureStore(MeetingCaptureStoreOptions options) 
     {
         var directory = SessionDirectory(session.Id);
         Directory.CreateDirectory(directory);
-        // Written beside and then moved over, so a crash never leaves half an envelope.
-        var temporary = Path.Combine(directory, EnvelopeFile + ".tmp");
+        // Written beside and then moved over, so a crash never leaves half an envelope. Each save
+        // has its own temporary file, as the pump and a start or stop may save at the same time.
+        var temporary = Path.Combine(directory, $"{EnvelopeFile}.{Guid.NewGuid():N}.tmp");
         await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(session, Json), cancellationToken).ConfigureAwait(false);
         File.Move(temporary, Path.Combine(directory, EnvelopeFile), overwrite: true);
     }

@@ -97,6 +97,18 @@ public class MeetingsTests
     }
 
     [Fact]
+    public async Task SavesOfOneSessionAtTheSameTimeAllLand()
+    {
+        var store = new FileMeetingCaptureStore(new MeetingCaptureStoreOptions { RootDirectory = Lanverel.Tests.Harness.TempDirectory() });
+        var session = await store.CreateAsync(new MeetingCaptureRequest(), new MeetingCaptureCapabilities("test", true, true));
+
+        // The pump saves a failure while the start saves its recording envelope.
+        await Task.WhenAll(Enumerable.Range(0, 200).Select(_ => Task.Run(() => store.SaveSessionAsync(session with { State = MeetingCaptureState.Failed }))));
+
+        Assert.Equal(MeetingCaptureState.Failed, (await store.GetAsync(session.Id))!.State);
+    }
+
+    [Fact]
     public void TheNormalizerDownmixesAndResamplesAStereoFloatFrame()
     {
         var normalizer = new NativeAudioNormalizer(new NativeAudioFormat(48_000, 2, 32, NativeAudioEncoding.IeeeFloat));
