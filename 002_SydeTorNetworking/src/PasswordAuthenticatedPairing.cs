@@ -79,9 +79,9 @@ public static class PasswordAuthenticatedPairing
 
         ValidateFrame(frame!, purpose, peerRole, 1, 6);
         var peerId = frame!.ParticipantId;
-        var i = frame.Values!;
-        participant.ValidateRound1PayloadReceived(new JPakeRound1Payload(peerId, Element(i[0]), Element(i[1]),
-            Proof(i[2], i[3]), Proof(i[4], i[5])));
+        var peer1Values = frame.Values!;
+        participant.ValidateRound1PayloadReceived(new JPakeRound1Payload(peerId, Element(peer1Values[0]), Element(peer1Values[1]),
+            Proof(peer1Values[2], peer1Values[3]), Proof(peer1Values[4], peer1Values[5])));
         ct.ThrowIfCancellationRequested();
         // The responder replies only after the initiator's round 1 checks out, so a bad invitation
         // or identity stops the exchange before it reveals anything.
