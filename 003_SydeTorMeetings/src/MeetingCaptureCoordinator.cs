@@ -94,7 +94,6 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
 
     public async Task<MeetingCaptureStopResult> StopAsync(CancellationToken cancellationToken = default)
     {
-        var requestedStopToken = cancellationToken;
         await _operationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -111,22 +110,21 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
 
             // Only the caller's token can abandon this wait. If it fires, the catch below clears
             // the active state while the pump may still be running.
-            await pump.WaitAsync(requestedStopToken).ConfigureAwait(false);
+            await pump.WaitAsync(cancellationToken).ConfigureAwait(false);
             var failure = _pumpFailure;
             var audio = failure is null
                 ? await _store.CompleteAudioAsync(session, cancellationToken).ConfigureAwait(false)
                 : null;
 
-            var finalizationSession = session;
             MeetingCaptureFinalization finalization;
             try
             {
                 // AbortAsync gets CancellationToken.None so a failed or cancelled session still
                 // gets an abort record even when the caller has given up.
                 finalization = failure is null && audio is not null
-                    ? await _finalizer.FinalizeAsync(finalizationSession, audio, cancellationToken).ConfigureAwait(false)
+                    ? await _finalizer.FinalizeAsync(session, audio, cancellationToken).ConfigureAwait(false)
                     : await _finalizer.AbortAsync(
-                            finalizationSession,
+                            session,
                             failure?.Message ?? "Meeting capture did not finish normally",
                             CancellationToken.None)
                         .ConfigureAwait(false);
@@ -135,7 +133,7 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
             {
                 failure = finalizationFailure;
                 finalization = await _finalizer
-                    .AbortAsync(finalizationSession, finalizationFailure.Message, CancellationToken.None)
+                    .AbortAsync(session, finalizationFailure.Message, CancellationToken.None)
                     .ConfigureAwait(false);
             }
 
@@ -301,7 +299,7 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
             snapshot = new MeetingCaptureSnapshot
             {
                 Session = session,
-                Duration = TimeSpan.FromSeconds(totalBytes / 32_000d),
+                Duration = TimeSpan.FromSeconds(totalBytes / (double)MeetingAudioFormat.BytesPerSecond),
                 MicrophoneBytes = _microphoneBytes,
                 SystemAudioBytes = _systemBytes,
                 MicrophonePeak = _microphonePeak,

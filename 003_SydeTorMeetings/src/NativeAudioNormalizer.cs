@@ -31,7 +31,7 @@ public sealed class NativeAudioNormalizer
             throw new ArgumentException("Non-interleaved platform buffers must be submitted one mono plane at a time.", nameof(format));
         _format = format;
         // Input frames advanced per output sample; at 48 kHz this is 3.0, at 44.1 kHz about 2.756.
-        _sourceFramesPerOutput = format.SampleRate / 16_000d;
+        _sourceFramesPerOutput = format.SampleRate / (double)MeetingAudioFormat.SampleRate;
     }
 
     public long OutputSampleOffset => _outputSampleOffset;
@@ -44,7 +44,7 @@ public sealed class NativeAudioNormalizer
         long output = _outputSampleOffset;
         // Estimated output size plus slack; the loop below doubles the array if fractional
         // positions still overrun it.
-        var pcm = new short[Math.Max(1, (int)Math.Ceiling(complete / (double)_format.BytesPerFrame * 16_000d / _format.SampleRate) + 2)];
+        var pcm = new short[Math.Max(1, (int)Math.Ceiling(complete / (double)_format.BytesPerFrame * MeetingAudioFormat.SampleRate / _format.SampleRate) + 2)];
         int written = 0;
         for (int offset = 0; offset < complete; offset += _format.BytesPerFrame)
         {
