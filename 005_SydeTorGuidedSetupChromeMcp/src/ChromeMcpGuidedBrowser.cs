@@ -130,8 +130,7 @@ public sealed class ChromeMcpGuidedBrowser : IGuidedBrowser
     {
         // The default deadline is 30 seconds from the first poll, not from the first condition
         // result.
-        var started = DateTimeOffset.UtcNow;
-        var deadline = started + (timeout ?? TimeSpan.FromSeconds(30));
+        var deadline = DateTimeOffset.UtcNow + (timeout ?? TimeSpan.FromSeconds(30));
         // Poll rather than rely on the connector to surface an event channel - MCP tool
         // calls are request/response, not push.
         var pollDelay = TimeSpan.FromMilliseconds(250);
