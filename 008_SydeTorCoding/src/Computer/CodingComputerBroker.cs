@@ -108,7 +108,7 @@ public sealed class CodingComputerBroker : IAsyncDisposable, IDisposable
             {
                 // Request frames are capped at 256 KiB and replies at 24 MiB, matching the limits
                 // the proxy writes and reads with.
-                var requestBytes = await CodingComputerWire.ReadAsync(pipe, 256 * 1024, requestLifetime.Token)
+                var requestBytes = await CodingComputerWire.ReadAsync(pipe, CodingComputerWire.MaxRequestBytes, requestLifetime.Token)
                     .ConfigureAwait(false);
                 var request = JsonSerializer.Deserialize<CodingComputerWire.Request>(
                     requestBytes,
@@ -155,7 +155,7 @@ public sealed class CodingComputerBroker : IAsyncDisposable, IDisposable
                 await CodingComputerWire.WriteAsync(
                     pipe,
                     JsonSerializer.SerializeToUtf8Bytes(response, CodingComputerWire.Json),
-                    24 * 1024 * 1024,
+                    CodingComputerWire.MaxResponseBytes,
                     requestLifetime.Token).ConfigureAwait(false);
             }
             catch (Exception exception) when (
@@ -177,7 +177,7 @@ public sealed class CodingComputerBroker : IAsyncDisposable, IDisposable
                                 null,
                                 error),
                             CodingComputerWire.Json),
-                        24 * 1024 * 1024,
+                        CodingComputerWire.MaxResponseBytes,
                         requestLifetime.Token).ConfigureAwait(false);
                 }
                 catch (Exception replyFailure) when (replyFailure is IOException or OperationCanceledException)

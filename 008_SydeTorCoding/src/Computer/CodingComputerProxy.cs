@@ -36,11 +36,11 @@ public sealed class CodingComputerProxy(string pipeName) : ICodingComputer
             JsonSerializer.SerializeToUtf8Bytes(
                 new CodingComputerWire.Request(operation, argument, batch),
                 CodingComputerWire.Json),
-            256 * 1024,
+            CodingComputerWire.MaxRequestBytes,
             timeout.Token).ConfigureAwait(false);
         var responseBytes = await CodingComputerWire.ReadAsync(
             pipe,
-            24 * 1024 * 1024,
+            CodingComputerWire.MaxResponseBytes,
             timeout.Token).ConfigureAwait(false);
         var response = JsonSerializer.Deserialize<CodingComputerWire.Response>(
             responseBytes,
