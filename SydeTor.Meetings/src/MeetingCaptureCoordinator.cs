@@ -354,7 +354,7 @@ public sealed class MeetingCaptureCoordinator : IMeetingCaptureCoordinator, IAsy
     {
         // PCM16 samples are two bytes each, so an empty or odd-length frame cannot be metered or
         // stored as whole samples.
-        if (frame.SampleOffset < 0 || frame.Pcm16.Length == 0 || frame.Pcm16.Length % 2 != 0)
+        if (frame.SampleOffset < 0 || frame.Pcm16.Length == 0 || frame.Pcm16.Length % MeetingAudioFormat.BytesPerSample != 0)
             throw new InvalidDataException("The platform meeting source emitted an invalid PCM16 frame.");
     }
 

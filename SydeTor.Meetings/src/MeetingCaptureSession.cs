@@ -37,7 +37,7 @@ public sealed record MeetingAudioFrame(
     /// Each PCM16 sample takes two bytes, so 3200 bytes give 1600 samples; integer division drops
     /// an odd trailing byte.
     /// </summary>
-    public int SampleCount => Pcm16.Length / 2;
+    public int SampleCount => Pcm16.Length / MeetingAudioFormat.BytesPerSample;
 }
 
 public sealed record MeetingCaptureSession

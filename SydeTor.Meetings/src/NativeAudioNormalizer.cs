@@ -73,9 +73,9 @@ public sealed class NativeAudioNormalizer
             _inputFrameIndex++;
         }
         if (written == 0) return null;
-        var bytes = new byte[written * 2];
+        var bytes = new byte[written * MeetingAudioFormat.BytesPerSample];
         for (int i = 0; i < written; i++)
-            BinaryPrimitives.WriteInt16LittleEndian(bytes.AsSpan(i * 2, 2), pcm[i]);
+            BinaryPrimitives.WriteInt16LittleEndian(bytes.AsSpan(i * MeetingAudioFormat.BytesPerSample, MeetingAudioFormat.BytesPerSample), pcm[i]);
         // Advanced only after a frame is built, so the returned frame starts at the offset held on
         // entry.
         _outputSampleOffset += written;
