@@ -6,8 +6,8 @@ namespace Lanverel.AssistantHarness;
 internal static class CitationCriticalValues
 {
     private static readonly RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
-    private static readonly Regex DateRanges = new(@"\b(?<month>(?:Jan(?:uary)?|Feb(?:ruary)?|Mar(?:ch)?|Apr(?:il)?|May|Jun(?:e)?|Jul(?:y)?|Aug(?:ust)?|Sep(?:t(?:ember)?)?|Oct(?:ober)?|Nov(?:ember)?|Dec(?:ember)?))\s+(?<start>\d{1,2})(?:st|nd|rd|th)?\s*(?:[-–—]|through\b|to\b)\s*(?<end>\d{1,2})(?:st|nd|rd|th)?(?:,?\s+(?<year>\d{4}))?(?![\p{L}\p{N}])", Options);
-    private static readonly Regex Dates = new(@"(?<!\d)(?:\d{4}-\d{1,2}-\d{1,2}|\d{1,2}/\d{1,2}/\d{4}|\b(?:Jan(?:uary)?|Feb(?:ruary)?|Mar(?:ch)?|Apr(?:il)?|May|Jun(?:e)?|Jul(?:y)?|Aug(?:ust)?|Sep(?:t(?:ember)?)?|Oct(?:ober)?|Nov(?:ember)?|Dec(?:ember)?)\s+\d{1,2}(?:st|nd|rd|th)?(?:,?\s+\d{4})?|\b\d{1,2}(?:st|nd|rd|th)?\s+(?:Jan(?:uary)?|Feb(?:ruary)?|Mar(?:ch)?|Apr(?:il)?|May|Jun(?:e)?|Jul(?:y)?|Aug(?:ust)?|Sep(?:t(?:ember)?)?|Oct(?:ober)?|Nov(?:ember)?|Dec(?:ember)?)(?:\s+\d{4})?)(?!\d)", Options);
+    private static readonly Regex DateRanges = new($@"\b(?<month>{Month})\s+(?<start>\d{{1,2}})(?:st|nd|rd|th)?\s*(?:[-–—]|through\b|to\b)\s*(?<end>\d{{1,2}})(?:st|nd|rd|th)?(?:,?\s+(?<year>\d{{4}}))?(?![\p{{L}}\p{{N}}])", Options);
+    private static readonly Regex Dates = new($@"(?<!\d)(?:\d{{4}}-\d{{1,2}}-\d{{1,2}}|\d{{1,2}}/\d{{1,2}}/\d{{4}}|\b{Month}\s+\d{{1,2}}(?:st|nd|rd|th)?(?:,?\s+\d{{4}})?|\b\d{{1,2}}(?:st|nd|rd|th)?\s+{Month}(?:\s+\d{{4}})?)(?!\d)", Options);
     private const string Number = @"[+-]?\d+(?:,\d{3})*(?:\.\d+)?(?:[eE][+-]?\d+)?";
     private const string Currency = @"(?:US\$|CA\$|C\$|AU\$|A\$|USD|EUR|GBP|CAD|AUD|JPY|CHF|INR|CNY|\$|€|£|¥)";
     private const string Month = @"(?:Jan(?:uary)?|Feb(?:ruary)?|Mar(?:ch)?|Apr(?:il)?|May|Jun(?:e)?|Jul(?:y)?|Aug(?:ust)?|Sep(?:t(?:ember)?)?|Oct(?:ober)?|Nov(?:ember)?|Dec(?:ember)?)";
@@ -15,7 +15,7 @@ internal static class CitationCriticalValues
     private static readonly Regex Quantities = new($"(?<![\\p{{L}}\\p{{N}}])(?<number>{Number})\\s*(?<unit>%|percent(?:age)?|kilograms?|kg|grams?|g|pounds?|lbs?|kilomet(?:er|re)s?|km|met(?:er|re)s?|m|miles?|mi|centimet(?:er|re)s?|cm|millimet(?:er|re)s?|mm|hours?|hrs?|minutes?|mins?|seconds?|secs?|megabytes?|mb|gigabytes?|gb|terabytes?|tb|celsius|fahrenheit|°\\s*[CF])(?![\\p{{L}}\\p{{N}}])", Options);
     private static readonly Regex Times = new(@"(?:(?<![\p{L}\p{N}])|(?<=T)(?=\d{2}:))(?<hour>\d{1,2})(?::(?<minute>\d{2})(?::(?<second>\d{2}))?)?\s*(?<period>[ap]\.?m\.?)?\s*(?<zone>Z|[+-]\d{2}:\d{2})?(?![\p{L}\p{N}:])", Options);
     private static readonly Regex Identifiers = new(@"\b[0-9a-f]{8}(?:-[0-9a-f]{4}){3}-[0-9a-f]{12}\b|\b[\w.+-]+@[\w.-]+\.[A-Za-z]{2,}\b|(?<![\p{L}\p{N}])v?\d+(?:\.\d+){2,}(?![\p{L}\p{N}])|\b[A-Za-z][A-Za-z0-9-]*\d[A-Za-z0-9-]*\b", Options);
-    private static readonly Regex Numbers = new(@"(?<![\p{L}\p{N}])[+-]?\d+(?:,\d{3})*(?:\.\d+)?(?:[eE][+-]?\d+)?(?![\p{L}\p{N}])", Options);
+    private static readonly Regex Numbers = new($@"(?<![\p{{L}}\p{{N}}]){Number}(?![\p{{L}}\p{{N}}])", Options);
 
     internal static IReadOnlyList<Value> ReadSourceDateAttributions(string claim)
     {
